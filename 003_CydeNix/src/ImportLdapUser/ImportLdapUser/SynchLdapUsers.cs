@@ -1,4 +1,4 @@
-using DornenoDoc;
+using Dorneno.DornenoDoc;
 using Dorneno.Ldap.LdapConfiguration;
 using Dorneno.Ldap.ObjectSearcher;
 using Dorneno.ErrorHandling;
@@ -9,6 +9,17 @@ using System.DirectoryServices;
 namespace Dorneno.Ldap.ImportUser
 {
     /// <summary>
+    /// The program: imports the LDAP users into Dorneno.
+    /// </summary>
+    public class SynchLdapUsers
+    {
+        public static void Main(string[] args)
+        {
+            new DornenoLdapImport(args).StartProcess();
+        }
+    }
+
+    /// <summary>
     /// Status of the license available for a user
     /// </summary>
     public enum DornenoUserLicenseStatus
@@ -18,4 +29,19 @@ namespace Dorneno.Ldap.ImportUser
         NotAvailable
     }
 
+    /// <summary>
+    /// License status of a user with the categories that were exceeded
+    /// </summary>
+    public class DornenoUserLicenseInfo
+    {
+        public DornenoUserLicenseInfo(DornenoUserLicenseStatus status, string categoriesExceeded)
+        {
+            Status = status;
+            CategoriesExceeded = categoriesExceeded;
+        }
+
+        public DornenoUserLicenseStatus Status { get; }
+
+        public string CategoriesExceeded { get; }
+    }
 }

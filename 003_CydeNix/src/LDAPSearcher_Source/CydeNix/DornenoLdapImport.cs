@@ -536,7 +536,7 @@ namespace Dorneno.Ldap.ImportUser
                                         allDisabledUser.Add(curDornenoUser.LoginName, this.GetEmailID(curDornenoUser.ItemFields));
                                     }
                                 }
-                                else if (result.Status == DornenoUserLicenseStatus.OK)
+                                else if (result.Status == DornenoUserLicenseStatus.Available)
                                 {
                                     if (importUser.IsNewUser && curDornenoUser.AddAsDisabled)
                                     {

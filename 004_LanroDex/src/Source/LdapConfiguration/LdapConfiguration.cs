@@ -215,7 +215,7 @@ namespace Dorneno.Ldap.LdapConfiguration
         public static LdapAppSettings FromConfigurationSection(ConfigurationSection section)
         {
             var doc = new XmlDocument();
-            doc.LoadXml(section.SectionInformation.GetRawXml());
+            doc.LoadXml(section.SectionInformation.GetRawXml() ?? LdapGlobal.ReturnXmlDocument().DocumentElement[section.SectionInformation.SectionName].OuterXml);
             // Pass in the LdapConfigSection XmlNode
             var ldapSection = new LdapAppSettings();
             return (LdapAppSettings)ldapSection.Create(null, null, doc.DocumentElement);

@@ -72,7 +72,7 @@ namespace Dorneno.Ldap.LdapConfiguration
         public static LdapConfigurationManager FromConfigurationSection(ConfigurationSection section)
         {
             XmlDocument xml = new XmlDocument();
-            xml.LoadXml(section.SectionInformation.GetRawXml());
+            xml.LoadXml(section.SectionInformation.GetRawXml() ?? LdapGlobal.ReturnXmlDocument().DocumentElement[section.SectionInformation.SectionName].OuterXml);
             LdapConfigurationManager ldapManager = new LdapConfigurationManager();
             return (LdapConfigurationManager)ldapManager.Create(null, null, xml.DocumentElement);
         }

@@ -306,7 +306,7 @@ namespace Dorneno.Ldap.ObjectSearcher
                     {
                         try
                         {
-                            using (DirectoryEntry dirEntry = result.GetDirectoryEntry())
+                            DirectoryEntry dirEntry = result.GetDirectoryEntry();
                             {
                                 string objType = this.GetLdapObjectType(dirEntry);
 
@@ -602,7 +602,7 @@ namespace Dorneno.Ldap.ObjectSearcher
 
                 if (dirEntry != null)
                 {
-                    dirEntry.Path = obj.LdapPath;
+                    dirEntry = new DirectoryEntry(obj.LdapPath, this.UserName, this.EncryptedPassword, this.AuthenticationMethod);
                     if (obj.ObjectType == "User")
                     {
                         obj = this.AddUsers(dirEntry, groupName);

@@ -66,11 +66,10 @@ namespace Dorneno.Ldap.ImportUser
         /// </summary>
         public void StartProcess()
         {
-            this.InitialiseSearchObject();
-
             int dirNo = 1;
             foreach (LdapDirectory dir in ldapConfig.LdapDirList)
             {
+                this.InitialiseSearchObject();
                 this.WriteLog("Reading the Directory node no: {0}", dirNo.ToString());
                 dirNo++;
                 this.GetLdapObject(dir);

@@ -1,0 +1,89 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Dorneno.Ldap.LdapConfiguration;
+using Dorneno.Ldap.ObjectSearcher;
+using Dorneno.LDAP.ObjectSearcher;
+using Xunit;
+
+namespace Security.Tests
+{
+    public class SearchTests
+    {
+        private static LdapQuery Query()
+        {
+            return TestConfig.Query(TestConfig.Read(TestConfig.Shipped, out _), "LDAP://127.0.0.1:3890");
+        }
+
+        private static List<LdapObject> Search(LdapQuery query, string userFilter)
+        {
+            using (var searcher = new LdapSearcher(query))
+            {
+                searcher.QueryRoot = "dc=example,dc=org";
+                searcher.GroupQueryRoot = "ou=groups,dc=example,dc=org";
+                searcher.UserQueryRoot = "ou=people,dc=example,dc=org";
+                searcher.GroupFilters = new[] { "(objectClass=groupOfNames)" };
+                searcher.UserFilters = new[] { userFilter };
+                return searcher.Search();
+            }
+        }
+
+        [Fact]
+        public void LdapSearchFindsEveryUserAndGroupWithTheirOwnProperties()
+        {
+            LdapQuery query = Query();
+            List<LdapObject> objects = Search(query, "(objectClass=inetOrgPerson)");
+
+            Assert.Equal(new[] { "ALICE", "BOB", "CAROL", "DAVE", "ERIN" }, objects.OfType<LdapUser>().Select(u => u.ObjectName).OrderBy(n => n));
+            Assert.Equal(new[] { "MANAGERS", "STAFF" }, objects.OfType<LdapGroup>().Select(g => g.ObjectName).OrderBy(n => n));
+            LdapObject alice = objects.Single(o => o.ObjectName == "ALICE"), bob = objects.Single(o => o.ObjectName == "BOB");
+            Assert.Equal("alice@corp.example.org", alice.ObjProperties["mail"]);
+            Assert.Equal("bob@example.org", bob.ObjProperties["mail"]);
+            Assert.Equal("ldap://127.0.0.1:3890/cn=bob,ou=people,dc=example,dc=org", bob.LdapPath, ignoreCase: true);
+
+            LdapGroup staff = objects.OfType<LdapGroup>().Single(g => g.ObjectName == "STAFF");
+            Assert.Equal(new[] { "alice", "bob", "carol" }, staff.Member);
+            query.CreateRelationBetweenObjects(ref objects);
+            Assert.Equal(new[] { "ALICE", "BOB", "CAROL" }, staff.Users.Select(u => u.ObjectName));
+            Assert.Equal(new[] { "ALICE", "DAVE" }, objects.OfType<LdapGroup>().Single(g => g.ObjectName == "MANAGERS").Users.Select(u => u.ObjectName));
+
+            Assert.Empty(Search(query, "(uid=nobody)").OfType<LdapUser>());
+        }
+
+        [Fact]
+        public void XslSearchReturnsTheUsersWithTheirOwnPropertiesAndWritesTheXml()
+        {
+            string output = Path.Combine(Path.GetTempPath(), "security-tests-xsl.xml");
+            File.Delete(output);
+            var searcher = new XslSearcher(Query()) { XslFilePath = Path.Combine(TestConfig.Folder, "xsl/search.xsl"), XslOutputPath = output };
+
+            List<LdapObject> users = searcher.Search();
+
+            Assert.Equal(5, users.Count);
+            Assert.All(users, u => Assert.IsType<LdapUser>(u));
+            Assert.Equal("alice@corp.example.org", users.Single(u => u.ObjectName == "ALICE").ObjProperties["mail"]);
+            Assert.Equal("dave@example.org", users.Single(u => u.ObjectName == "DAVE").ObjProperties["mail"]);
+            Assert.Contains("<ObjectName>ERIN</ObjectName>", File.ReadAllText(output));
+
+            searcher.XslFilePath = Path.Combine(TestConfig.Folder, "xsl/missing.xsl");
+            Assert.Empty(searcher.Search());
+        }
+
+        public class Sample
+        {
+            public string Name;
+            public int Count;
+        }
+
+        [Fact]
+        public void SerializerGivesBackWhatItWrote()
+        {
+            string xml = Serializer.Serialize(new Sample { Name = "alice", Count = 3 });
+            Sample back = Serializer.Deserialize<Sample>(xml);
+
+            Assert.Equal("alice", back.Name);
+            Assert.Equal(3, back.Count);
+            Assert.Null(Serializer.Serialize(null));
+        }
+    }
+}

@@ -15,24 +15,11 @@ namespace Security.Tests
             return TestConfig.Query(TestConfig.Read(TestConfig.Shipped, out _), "LDAP://127.0.0.1:3890");
         }
 
-        private static List<LdapObject> Search(LdapQuery query, string userFilter)
-        {
-            using (var searcher = new LdapSearcher(query))
-            {
-                searcher.QueryRoot = "dc=example,dc=org";
-                searcher.GroupQueryRoot = "ou=groups,dc=example,dc=org";
-                searcher.UserQueryRoot = "ou=people,dc=example,dc=org";
-                searcher.GroupFilters = new[] { "(objectClass=groupOfNames)" };
-                searcher.UserFilters = new[] { userFilter };
-                return searcher.Search();
-            }
-        }
-
         [Fact]
         public void LdapSearchFindsEveryUserAndGroupWithTheirOwnProperties()
         {
-            LdapQuery query = Query();
-            List<LdapObject> objects = Search(query, "(objectClass=inetOrgPerson)");
+            LdapConfigurationManager config = TestConfig.Read(TestConfig.Shipped, out _);
+            List<LdapObject> objects = TestConfig.Search(config, config.LdapDirList[0]);
 
             Assert.Equal(new[] { "ALICE", "BOB", "CAROL", "DAVE", "ERIN" }, objects.OfType<LdapUser>().Select(u => u.ObjectName).OrderBy(n => n));
             Assert.Equal(new[] { "MANAGERS", "STAFF" }, objects.OfType<LdapGroup>().Select(g => g.ObjectName).OrderBy(n => n));
@@ -43,11 +30,15 @@ namespace Security.Tests
 
             LdapGroup staff = objects.OfType<LdapGroup>().Single(g => g.ObjectName == "STAFF");
             Assert.Equal(new[] { "alice", "bob", "carol" }, staff.Member);
+            LdapQuery query = Query();
             query.CreateRelationBetweenObjects(ref objects);
             Assert.Equal(new[] { "ALICE", "BOB", "CAROL" }, staff.Users.Select(u => u.ObjectName));
             Assert.Equal(new[] { "ALICE", "DAVE" }, objects.OfType<LdapGroup>().Single(g => g.ObjectName == "MANAGERS").Users.Select(u => u.ObjectName));
 
-            Assert.Empty(Search(query, "(uid=nobody)").OfType<LdapUser>());
+            using (var searcher = new LdapSearcher(query) { QueryRoot = "dc=example,dc=org", UserFilters = new[] { "(uid=nobody)" } })
+            {
+                Assert.Empty(searcher.Search());
+            }
         }
 
         [Fact]

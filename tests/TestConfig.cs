@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
+using Dorneno.DornenoApp;
 using Dorneno.Ldap.LdapConfiguration;
 using Dorneno.Ldap.ObjectSearcher;
 
@@ -20,6 +22,9 @@ namespace Security.Tests
 
         public static void Write(string xml)
         {
+            // LdapGlobal.ReturnXmlDocument leaves its reader open until it is collected.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             File.WriteAllText(Path.Combine(Folder, "DornenoLDAPImport-config.xml"), xml);
         }
 
@@ -30,6 +35,28 @@ namespace Security.Tests
             Configuration config = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
             settings = LdapAppSettings.FromConfigurationSection(config.GetSection("Dorneno.Ldap.ApplicationSettings"));
             return LdapConfigurationManager.FromConfigurationSection(config.GetSection("Dorneno.Ldap.Configuration"));
+        }
+
+        /// <summary>The Dorneno stand-in on the test database, with its document root.</summary>
+        public static App Dorneno(string docRoot)
+        {
+            string ini = Path.Combine(Path.GetTempPath(), "security-tests-DornenoAdmin.ini");
+            File.WriteAllText(ini, "[Other]\nDocRoot=/nowhere\n[Test]\nConnectionString=Host=127.0.0.1;Username=dorneno;Password=dorneno;Database=dorneno\nDocRoot=" + docRoot + "\n");
+            return new App(ini, "Test");
+        }
+
+        /// <summary>The directory's users and groups, searched as DornenoLdapImport.GetLdapObject searches them.</summary>
+        public static List<LdapObject> Search(LdapConfigurationManager config, LdapDirectory dir)
+        {
+            using (var searcher = new LdapSearcher(Query(config, dir.DirectoryEntry)))
+            {
+                searcher.GroupFilters = dir.DirectoryGroups;
+                searcher.UserFilters = dir.DirectoryUsers;
+                searcher.GroupQueryRoot = dir.GroupQuery;
+                searcher.UserQueryRoot = dir.UserQuery;
+                searcher.QueryRoot = dir.Query;
+                return searcher.Search();
+            }
         }
 
         /// <summary>The search object as DornenoLdapImport sets it up from the common settings.</summary>

@@ -231,9 +231,9 @@ namespace Dorneno.Ldap.ImportUser
 
             try
             {
-                if (!string.IsNullOrEmpty(docRoot) && !Directory.Exists(docRoot))
+                if (!string.IsNullOrEmpty(docRoot) && !Directory.Exists(Path.GetDirectoryName(emailDirectoryFile)))
                 {
-                    Directory.CreateDirectory(docRoot);
+                    Directory.CreateDirectory(Path.GetDirectoryName(emailDirectoryFile));
                 }
 
                 export = new StreamWriter(emailDirectoryFile, false, Encoding.GetEncoding(1252));

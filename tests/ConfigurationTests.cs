@@ -25,7 +25,7 @@ namespace Security.Tests
             Assert.Equal("/var/lib/dorneno/ldap/xsltemp", settings.XslOutputPath);
 
             Assert.Equal(2, config.LdapDirList.Count);
-            LdapDirectory dir = config.LdapDirList[0];
+            LdapDirectory dir = config.LdapDirList[1];
             Assert.Equal("LDAP://127.0.0.1:3890", dir.DirectoryEntry);
             Assert.Equal(new[] { "(objectClass=groupOfNames)" }, dir.DirectoryGroups);
             Assert.Equal(new[] { "(objectClass=inetOrgPerson)" }, dir.DirectoryUsers);
@@ -44,7 +44,7 @@ namespace Security.Tests
             Assert.Equal(1, staff.ViewClient);
             Assert.Equal(1, staff.EmailRegistration);
             Assert.Equal(-1, staff.OverwriteUserRights);
-            Assert.True(config.LdapDirList[1].ProfileList[0].AddAsDisabled);
+            Assert.True(config.LdapDirList[0].ProfileList[0].AddAsDisabled);
             LdapTable table = dir.LdapTableList.Single();
             Assert.Equal("Departments", table.Name);
             Assert.Equal("departmentnumber", table.Value);
@@ -87,15 +87,15 @@ namespace Security.Tests
             Assert.False(validator.Validate());
             Assert.Contains("DIRECTORIES", validator.ErrorMessage);
 
-            TestConfig.Write(TestConfig.Shipped.Replace("<DirectoryEntry>LDAP://127.0.0.1:3890</DirectoryEntry>\n        <Query>ou=people", "<Query>ou=people"));
+            TestConfig.Write(TestConfig.Shipped.Replace("<DIRECTORY>\n        <DirectoryEntry>LDAP://127.0.0.1:3890</DirectoryEntry>", "<DIRECTORY>"));
             Assert.False(validator.Validate());
             Assert.Contains("DirectoryEntry", validator.ErrorMessage);
-            Assert.Contains("(88,", validator.ErrorMessage);
+            Assert.Contains("(35,", validator.ErrorMessage);
 
             TestConfig.Write(TestConfig.Shipped.Replace("<administrator>1</administrator>", "<administrator>yes</administrator>"));
             Assert.False(validator.Validate());
             Assert.Contains("administrator", validator.ErrorMessage);
-            Assert.Contains("(49,", validator.ErrorMessage);
+            Assert.Contains("(66,", validator.ErrorMessage);
         }
     }
 }

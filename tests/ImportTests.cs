@@ -24,7 +24,7 @@ namespace Security.Tests
         public void UsersAreMappedToProfilesTablesAndFields()
         {
             LdapConfigurationManager config = TestConfig.Read(TestConfig.Shipped, out _);
-            DornenoLdap ldap = Map(config, config.LdapDirList[0]);
+            DornenoLdap ldap = Map(config, config.LdapDirList[1]);
 
             Assert.Equal(new[] { "alicearcher", "bobbaker", "dave" }, ldap.DornenoUser.Select(u => u.LoginName).OrderBy(n => n));
             DornenoUser alice = ldap.DornenoUser.Single(u => u.LoginName == "alicearcher");
@@ -45,7 +45,7 @@ namespace Security.Tests
             Assert.Equal(string.Empty, dave.Table);
             Assert.Equal(new[] { "", "Departments", "Departments" }, ldap.Tables.Cast<string>().OrderBy(t => t));
 
-            DornenoLdap contractors = Map(config, config.LdapDirList[1]);
+            DornenoLdap contractors = Map(config, config.LdapDirList[0]);
             Assert.Equal("Contractors", contractors.DornenoUser.Single().UserProfile);
             Assert.True(contractors.DornenoUser.Single().AddAsDisabled);
         }
@@ -87,7 +87,7 @@ namespace Security.Tests
         public void ImportCreatesFindsMarksAndDeletesUsersInDorneno()
         {
             LdapConfigurationManager config = TestConfig.Read(TestConfig.Shipped, out _);
-            DornenoLdap ldap = Map(config, config.LdapDirList[0]);
+            DornenoLdap ldap = Map(config, config.LdapDirList[1]);
             App app = TestConfig.Dorneno("/tmp");
             app.DataConn.SqlExec("DELETE FROM ITEM; DELETE FROM ITEMREL");
             var import = new DornenoImportUser("DECOSLDAPIMPORT", string.Empty, app);

@@ -19,7 +19,7 @@ namespace Security.Tests
         public void LdapSearchFindsEveryUserAndGroupWithTheirOwnProperties()
         {
             LdapConfigurationManager config = TestConfig.Read(TestConfig.Shipped, out _);
-            List<LdapObject> objects = TestConfig.Search(config, config.LdapDirList[0]);
+            List<LdapObject> objects = TestConfig.Search(config, config.LdapDirList[1]);
 
             Assert.Equal(new[] { "ALICE", "BOB", "CAROL", "DAVE", "ERIN" }, objects.OfType<LdapUser>().Select(u => u.ObjectName).OrderBy(n => n));
             Assert.Equal(new[] { "MANAGERS", "STAFF" }, objects.OfType<LdapGroup>().Select(g => g.ObjectName).OrderBy(n => n));

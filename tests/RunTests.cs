@@ -85,7 +85,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void DisabledUsersAreMailedToTheAdministrator()
+        public async Task DisabledUsersAreMailedToTheAdministrator()
         {
             var listener = new TcpListener(IPAddress.Loopback, 2525);
             listener.Start();
@@ -94,7 +94,7 @@ namespace Security.Tests
                 Task<string> received = Task.Run(() => Receive(listener));
                 var users = new NameValueCollection { { "alicearcher", "alice@example.org" }, { "bobbaker", "bob@example.org" } };
                 LdapOutPut.MailProfileToAdmin(users, "ldapimport@example.org", "admin@example.org", "localhost");
-                string message = received.Result.Replace("=\r\n", string.Empty).Replace("=3D", "=");
+                string message = (await received).Replace("=\r\n", string.Empty).Replace("=3D", "=");
 
                 Assert.Contains("RCPT TO:<admin@example.org>", message);
                 Assert.Contains("Subject: List of Disabled User", message);

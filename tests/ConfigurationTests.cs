@@ -10,11 +10,10 @@ namespace Security.Tests
         [Fact]
         public void ShippedConfigurationIsValidAndReadWithEverySetting()
         {
-            TestConfig.Write(TestConfig.Shipped);
+            LdapConfigurationManager config = TestConfig.Read(TestConfig.Shipped, out LdapAppSettings settings);
             var validator = new LdapConfigValidator();
             Assert.True(validator.Validate(), validator.ErrorMessage);
 
-            LdapConfigurationManager config = TestConfig.Read(TestConfig.Shipped, out LdapAppSettings settings);
             Assert.True(settings.LdapSearch);
             Assert.False(settings.XsltSearch);
             Assert.True(settings.ImportToDorneno);

@@ -30,7 +30,7 @@ namespace Security.Tests
 
             LdapGroup staff = objects.OfType<LdapGroup>().Single(g => g.ObjectName == "STAFF");
             Assert.Equal(new[] { "alice", "bob", "carol" }, staff.Member);
-            LdapQuery query = Query();
+            LdapQuery query = TestConfig.Query(config, config.LdapDirList[1].DirectoryEntry);
             query.CreateRelationBetweenObjects(ref objects);
             Assert.Equal(new[] { "ALICE", "BOB", "CAROL" }, staff.Users.Select(u => u.ObjectName));
             Assert.Equal(new[] { "ALICE", "DAVE" }, objects.OfType<LdapGroup>().Single(g => g.ObjectName == "MANAGERS").Users.Select(u => u.ObjectName));

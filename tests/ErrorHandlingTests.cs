@@ -134,6 +134,36 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ChangedSettingsFileIsReadAgainAndTheLogGoesOnWritingByItsLevel()
+        {
+            string folder = Folder("watched");
+            string settingsFile = Path.Combine(folder, "settings.config");
+            File.WriteAllText(settingsFile, "<configuration />");
+            DynamicLoader.ConfigFilePath = folder;
+            DynamicLoader.Extension = "*.config";
+            try
+            {
+                var listener = new DornenoTextWriterTraceListener(new NameValueCollection { { "TraceProcessName", "Watched" }, { "TraceLogPath", folder }, { "TraceLevel", "2" } });
+                string before = listener.FileName;
+                File.AppendAllText(settingsFile, "\n");
+                for (int wait = 0; wait < 100 && listener.FileName == before; wait++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+
+                // The program's settings (tests/App.config, TraceLevel 4) are read again.
+                Assert.EndsWith("Dorneno-Security.Tests-" + Today + ".log", listener.FileName);
+                listener.WriteLine("after the change", "Info");
+                Assert.EndsWith("\tInfo\tafter the change\r\n", File.ReadAllText(listener.FileName));
+            }
+            finally
+            {
+                DynamicLoader.ConfigFilePath = string.Empty;
+                DynamicLoader.Extension = string.Empty;
+            }
+        }
+
+        [Fact]
         public void SilentMessageManagerShowsNothingAndWritesItsEvents()
         {
             string folder = Folder("events");

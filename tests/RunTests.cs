@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Specialized;
+using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -7,6 +9,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Threading.Tasks;
+using Dorneno.ErrorHandling;
 using Dorneno.Ldap.ImportUser;
 using Dorneno.Ldap.ImportUser.Output;
 using Xunit;
@@ -74,9 +77,24 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void XslSearchRunWritesTheUsersFoundThroughTheXslFileToTheCsv()
+        public void XslSearchRunWritesTheUsersFoundThroughTheXslFileToTheCsvAndAtLevel4TheirPropertiesToTheTraceLog()
         {
-            string output = Start(Config(true));
+            // As Initialize registers it, from the settings (tests/App.config, TraceLevel 4).
+            var trace = new DornenoTextWriterTraceListener(ConfigurationManager.AppSettings);
+            File.Delete(trace.FileName);
+            Trace.Listeners.Add(trace);
+            string output;
+            try
+            {
+                output = Start(Config(true));
+            }
+            finally
+            {
+                Trace.Listeners.Remove(trace);
+            }
+
+            string log = File.ReadAllText(trace.FileName);
+            Assert.Contains("\tCritical\tUser Name = ALICE\r\n", log);
 
             Assert.Contains("Reading xsl file from " + TestConfig.Folder + "xsl/search.xsl", output);
             string[] csv = File.ReadAllLines(Path.Combine(Work, "users.csv"));

@@ -227,11 +227,11 @@ namespace Dorneno.ErrorHandling
         {
             try
             {
-                 NameValueCollection traceSettings = ConfigurationManager.AppSettings;
                 ConfigurationManager.RefreshSection("appSettings");
+                 NameValueCollection traceSettings = ConfigurationManager.AppSettings;
                 processName = traceSettings["TraceProcessName"] == null ? "DornenoProcess" : traceSettings["TraceProcessName"];
                 logPath = traceSettings["TraceLogPath"] == null ? "" : traceSettings["TraceLogPath"];
-                logLevel = traceSettings["TraceLevel"] == null ? "Info" : traceSettings["TraceLevel"];
+                logLevel = traceSettings["TraceLevel"] == null ? "Info" : GetLogLevelString(Convert.ToInt32(traceSettings["TraceLevel"]));
                 fileName = createFileName();
             }
             catch

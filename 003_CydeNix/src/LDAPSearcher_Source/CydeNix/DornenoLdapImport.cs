@@ -196,7 +196,7 @@ namespace Dorneno.Ldap.ImportUser
                 return;
             }
 
-            if (string.Compare(System.Configuration.ConfigurationManager.AppSettings["TraceLevel"], "Critical", true) != 0)
+            if (string.Compare(System.Configuration.ConfigurationManager.AppSettings["TraceLevel"], "4", true) != 0)
             {
                 return;
             }

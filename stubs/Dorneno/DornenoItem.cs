@@ -173,8 +173,7 @@ namespace Dorneno.DornenoItem
         /// <summary>Copies the template user's columns but key, login, creator, deletion and e-mail.</summary>
         public void CopyPropertiesFromOtherUser(string login)
         {
-            var template = new DornenoItemUser { Application = Application };
-            template.ItemKey = FindKey(login);
+            var template = new DornenoItemUser { Application = Application, UserName = login };
             if (template.ItemDataRow != null)
             {
                 foreach (DataColumn column in ItemDataRow.Table.Columns)

@@ -37,6 +37,7 @@ namespace Security.Tests
             Assert.Equal(1, managers.Administrator);
             Assert.Equal(1, managers.DornenoDirect);
             Assert.Equal(1, managers.ProfileEmailNotification);
+            Assert.Equal(-1, managers.AddProfile);
             Assert.Equal(4, managers.ProfileEmailNotificationDuration);
             Assert.Equal(new object[] { "user:carol" }, staff.Excludes.ToArray());
             Assert.Equal("NL", staff.Language);
@@ -67,6 +68,8 @@ namespace Security.Tests
             Assert.True(common.EnableDisabledUsers);
             Assert.False(common.DeleteUnavailableUsers);
             Assert.Contains("van der ", common.Prefixes.ToArray());
+            common = TestConfig.Read(TestConfig.Shipped.Replace("<VERBOSE>1</VERBOSE>", "<VERBOSE>1</VERBOSE><PREFIXES>van|van der|</PREFIXES>"), out _).LdapComSettingsList;
+            Assert.Equal(new object[] { "van der ", "van " }, common.Prefixes.ToArray());
 
             LdapEmailDirectory email = config.LdapEmailDirList.Single();
             Assert.Equal("addresses.txt", email.OutPutFile);

@@ -110,6 +110,33 @@ namespace Security.Tests
             Assert.Contains("Inner Message :Message : inner", logs[4]);
             Assert.EndsWith("\nLine No :31\nFunction :System.Exception Thrown()\n" + file + "\r\n", logs[4]);
             Assert.Null(logs[5]);
+
+            // An exception that was never thrown has no stack frame to name.
+            var unthrown = new DornenoTextWriterTraceListener("Levels", Folder("exceptionunthrown"), "Info");
+            unthrown.WriteLine(new Exception("never thrown"), 3);
+            Assert.EndsWith("Error Message :never thrown\nLine No :\nFunction :\nFile :\r\n", File.ReadAllText(unthrown.FileName));
+        }
+
+        [Fact]
+        public void ALogFileThatCannotBeOpenedIsReportedAndNotMasked()
+        {
+            string folder = Folder("blocked");
+            Directory.CreateDirectory(Path.Combine(folder, "Dorneno-Blocked-" + Today + ".log"));
+            var listener = new DornenoTextWriterTraceListener("Blocked", folder, "Info");
+            listener.WriteLine("lost", "Info");
+
+            // The event log cannot be written either: the constructor's own error comes out.
+            string notAFolder = Path.Combine(folder, "events");
+            File.WriteAllText(notAFolder, string.Empty);
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + notAFolder);
+            try
+            {
+                Assert.Throws<UnauthorizedAccessException>(() => new DornenoTextWriterTraceListener("Blocked", folder, "Info"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+            }
         }
 
         [Fact]
@@ -174,6 +201,7 @@ namespace Security.Tests
                 manager.ShowWarningMessage("careful", true);
                 manager.ShowShortExeptionMessage(Thrown(), false, true);
                 manager.ShowInformationMessage("not logged", false);
+                manager.ShowExeptionMessage(new Exception("shown in full"), true);
             }
             finally
             {
@@ -181,11 +209,12 @@ namespace Security.Tests
             }
 
             string[] events = Directory.GetFiles(Path.Combine(folder, "Application")).OrderBy(f => f).Select(File.ReadAllText).ToArray();
-            Assert.Equal(2, events.Length);
+            Assert.Equal(3, events.Length);
             Assert.Contains("EntryType: 2\nSource: Security Tests", events[0]);
             Assert.EndsWith("careful", events[0].TrimEnd());
             Assert.Contains("EntryType: 1\n", events[1]);
             Assert.Contains("Message : outer\n\nthe event log viewer.\n\nSource : Security.Tests\n", events[1]);
+            Assert.Contains("Message : shown in full\n", events[2]);
         }
     }
 }

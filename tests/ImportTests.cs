@@ -48,6 +48,13 @@ namespace Security.Tests
             DornenoLdap contractors = Map(config, config.LdapDirList[0]);
             Assert.Equal("Contractors", contractors.DornenoUser.Single().UserProfile);
             Assert.True(contractors.DornenoUser.Single().AddAsDisabled);
+
+            // Made for an e-mail directory: no directory, so no users, but lists to read.
+            var email = new DornenoLdap(config, TestConfig.Search(config, config.LdapDirList[1]));
+            email.ReadLdapGroupObjects();
+            email.ReadLdapUserObjects();
+            Assert.Empty(email.DornenoUser);
+            Assert.Empty(email.Tables);
         }
 
         private static List<bool> Run(DornenoImportUser import, DornenoLdap ldap, CommonSettings common, IEnumerable<string> logins, bool delete)
@@ -65,7 +72,7 @@ namespace Security.Tests
                 DornenoUserLicenseInfo licence = import.CurrentUserLicenseOK();
                 licensed.Add(import.IsNewUser);
                 licensed.Add(licence.Status == DornenoUserLicenseStatus.NotAvailable && licence.CategoriesExceeded.Length > 0);
-                import.CommitCurrentUser();
+                Assert.True(import.CommitCurrentUser());
                 if (user.Table.Length > 0)
                 {
                     Assert.True(import.SyncTableValue(user.LoginName, user.Table, user.TableValue, user.TableDescription, user.TableValueDisabled));
@@ -103,6 +110,8 @@ namespace Security.Tests
             Assert.Equal(1 | 4, alice["NUM5"]);
             string staffKey = app.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='USERPROFILE' AND TEXT1='Staff'", Index.PK_ITEM);
             Assert.Contains(staffKey, User(app, "bobbaker")["TEXT8"].ToString().Split('|'));
+            string managersKey = app.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY='USERPROFILE' AND TEXT1='Managers'", Index.PK_ITEM);
+            Assert.Equal(managersKey, User(app, "alicearcher")["TEXT9"]);
             Assert.Equal("D10", app.DataConn.SqlFirstString("SELECT SUBJECT1 FROM ITEM WHERE ITEMTYPE_KEY='TABLECON' AND COMPANY='ALICEARCHER'", Index.PK_ITEM));
             Assert.Contains("BOBBAKER: user type 2 is not licensed", import.ListUnlicensedUsers(10));
 
@@ -113,6 +122,13 @@ namespace Security.Tests
             Run(import, ldap, config.LdapComSettingsList, all.Take(2), true);
             Assert.NotEqual(DBNull.Value, User(app, "dave")["ITEM_DELETED"]);
             Assert.Equal(DBNull.Value, User(app, "alicearcher")["ITEM_DELETED"]);
+
+            // A field that cannot be stored fails the commit, and the user keeps what it had.
+            DornenoUser bob = ldap.DornenoUser.Single(u => u.LoginName == "bobbaker");
+            bob.ItemFields["NUM1"] = "not a number";
+            Assert.True(import.Sync(bob, config.LdapComSettingsList));
+            Assert.False(import.CommitCurrentUser());
+            Assert.Equal(DBNull.Value, User(app, "bobbaker")["NUM1"]);
 
             Assert.Throws<ArgumentNullException>(() => import.Sync(null, config.LdapComSettingsList));
             Assert.Throws<ArgumentNullException>(() => import.Sync(ldap.DornenoUser[0], null));

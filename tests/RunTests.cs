@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Dorneno.ErrorHandling;
 using Dorneno.Ldap.ImportUser;
@@ -26,9 +27,9 @@ namespace Security.Tests
             string xml = TestConfig.Shipped.Replace("/var/lib/dorneno/ldap", Work)
                 .Replace("<xmlFileOutput>0</xmlFileOutput>", "<xmlFileOutput>1</xmlFileOutput>")
                 .Replace("<xslPlugins></xslPlugins>", "<xslPlugins>" + TestConfig.Folder + "xsl/table.xsl</xslPlugins>");
-            return !xslSearch ? xml : xml.Replace("<ldapSearch>1</ldapSearch>", "<ldapSearch>0</ldapSearch>")
-                .Replace("<xsltSearch>0</xsltSearch>", "<xsltSearch>1</xsltSearch>")
-                .Replace("<Query>dc=example,dc=org</Query>", "<Query>dc=example,dc=org</Query><xslExtensionPath>" + TestConfig.Folder + "xsl/search.xsl</xslExtensionPath>");
+            // The XSL search: the first directory through the XSL file, the second without one.
+            return !xslSearch ? xml : new Regex("<Query>").Replace(xml.Replace("<ldapSearch>1</ldapSearch>", "<ldapSearch>0</ldapSearch>")
+                .Replace("<xsltSearch>0</xsltSearch>", "<xsltSearch>1</xsltSearch>"), "<xslExtensionPath>" + TestConfig.Folder + "xsl/search.xsl</xslExtensionPath><Query>", 1);
         }
 
         private static string Start(string config)
@@ -74,6 +75,12 @@ namespace Security.Tests
             Assert.Equal("DisplayName\tEmailAddress", email[0]);
             Assert.Contains("Carol Clark\tcarol@example.org", email);
             Assert.Equal(6, email.Length);
+
+            // No directory configured, so no importer was made: the e-mail directory is still written.
+            typeof(DornenoLdapImport).GetField("importUser", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            output = Start(Regex.Replace(Config(false), "<DIRECTORIES>.*</DIRECTORIES>", "<DIRECTORIES />", RegexOptions.Singleline));
+            Assert.Contains("Email directory synchronization finished", output);
+            Assert.Equal(6, File.ReadAllLines(Path.Combine(Work, "docroot/email/addresses.txt")).Length);
         }
 
         [Fact]
@@ -97,6 +104,8 @@ namespace Security.Tests
             Assert.Contains("\tCritical\tUser Name = ALICE\r\n", log);
 
             Assert.Contains("Reading xsl file from " + TestConfig.Folder + "xsl/search.xsl", output);
+            Assert.Contains("Xsl file not found", output);
+            Assert.Single(output.Split('\n').Where(l => l.EndsWith("Cannot synchronise - missing or incorrect Dorneno license data.")));
             string[] csv = File.ReadAllLines(Path.Combine(Work, "users.csv"));
             Assert.Equal(6, csv.Length);
             Assert.Contains("alice.archer;alice@corp.example.org", csv);

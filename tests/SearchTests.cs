@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.DirectoryServices;
 using System.IO;
 using System.Linq;
+using System.Xml.Serialization;
 using Dorneno.Ldap.LdapConfiguration;
 using Dorneno.Ldap.ObjectSearcher;
 using Dorneno.LDAP.ObjectSearcher;
@@ -75,6 +77,34 @@ namespace Security.Tests
             Assert.Equal("alice", back.Name);
             Assert.Equal(3, back.Count);
             Assert.Null(Serializer.Serialize(null));
+
+            // Each namespace and each set of overrides gets its own serializer.
+            string namespaced = Serializer.Serialize(back, null, "urn:tests");
+            Assert.Contains("xmlns=\"urn:tests\"", namespaced);
+            Assert.Equal("alice", Serializer.Deserialize<Sample>(namespaced, "urn:tests").Name);
+            var overrides = new XmlAttributeOverrides();
+            overrides.Add(typeof(Sample), new XmlAttributes { XmlRoot = new XmlRootAttribute("Renamed") });
+            Assert.Contains("<Renamed ", Serializer.Serialize(back, overrides));
+            Assert.Equal(xml, Serializer.Serialize(back));
+        }
+
+        [Fact]
+        public void LdapObjectsAreReadBackWithTheirPropertiesAsTheyWereWritten()
+        {
+            var carol = new LdapUser { LdapPath = "LDAP://127.0.0.1:3890/cn=carol,ou=people,dc=example,dc=org", ObjectType = "User", ObjectName = "CAROL" };
+            carol.ObjProperties["mail"] = "carol@example.org";
+            carol.ObjProperties["objectclass"] = new DirectoryEntry(carol.LdapPath).Properties["objectClass"];
+            var staff = new LdapObject { ObjectType = "Group", ObjectName = "STAFF", GroupName = "staff" };
+            staff.ObjProperties["member"] = new object[] { "cn=alice", "cn=bob" };
+
+            List<LdapObject> back = Serializer.Deserialize<List<LdapObject>>(Serializer.Serialize(new List<LdapObject> { carol, staff }));
+
+            Assert.Equal(new[] { "CAROL", "STAFF" }, back.Select(o => o.ObjectName));
+            Assert.Equal(carol.LdapPath, back[0].LdapPath);
+            Assert.Equal("carol@example.org", back[0].ObjProperties["mail"]);
+            Assert.Contains("inetOrgPerson", (object[])back[0].ObjProperties["objectclass"]);
+            Assert.Equal("staff", back[1].GroupName);
+            Assert.Equal(new object[] { "cn=alice", "cn=bob" }, back[1].ObjProperties["member"]);
         }
     }
 }

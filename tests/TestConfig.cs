@@ -22,9 +22,6 @@ namespace Security.Tests
 
         public static void Write(string xml)
         {
-            // LdapGlobal.ReturnXmlDocument leaves its reader open until it is collected.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
             File.WriteAllText(Path.Combine(Folder, "DornenoLDAPImport-config.xml"), xml);
         }
 

@@ -180,7 +180,7 @@ namespace Dorneno.ErrorHandling
         private string GetLevel3Error(StackTrace stackTrace)
         {
             string errorLog = GetLevel2Error(stackTrace);
-            string lineNum = stackTrace.GetFrame(0).GetFileLineNumber().ToString();
+            string lineNum = stackTrace.GetFrame(0)?.GetFileLineNumber().ToString();
             lineNum = System.Environment.NewLine + "Line No :" + lineNum + errorLog;
             return lineNum;
         }
@@ -188,15 +188,15 @@ namespace Dorneno.ErrorHandling
         private string GetLevel2Error(StackTrace stackTrace)
         {
             string errorLog = GetLevel1Error(stackTrace);
-            string method = stackTrace.GetFrame(0).GetMethod().ToString();
+            string method = stackTrace.GetFrame(0)?.GetMethod().ToString();
             method = System.Environment.NewLine + "Function :" + method + errorLog;
             return method;
         }
         /*file level error*/
         private string GetLevel1Error(StackTrace stackTrace)
         {
-            string fileName = stackTrace.GetFrame(0).GetFileName();
-            if (fileName.Contains("\\"))
+            string fileName = stackTrace.GetFrame(0)?.GetFileName();
+            if (fileName != null && fileName.Contains("\\"))
             {
                 FileInfo fileInfo = new FileInfo(fileName);
                 fileName = System.Environment.NewLine + "File :" + fileInfo.Name;
@@ -266,7 +266,7 @@ namespace Dorneno.ErrorHandling
                     }
                     finally
                     {
-                        Writer.Close();
+                        Writer?.Close();
                     }
                 }
             }
@@ -290,7 +290,7 @@ namespace Dorneno.ErrorHandling
 
         private string GetSubFileName(FileInfo fileInfo)
         {
-            string time = DateTime.Now.ToString("hh:mm:ss");
+            string time = DateTime.Now.ToString("HH:mm:ss");
             time = time.Replace(":", "_");
             return time;
         }
@@ -316,7 +316,7 @@ namespace Dorneno.ErrorHandling
                 }
                 finally
                 {
-                    Writer.Close();
+                    Writer?.Close();
                 }
             }
 

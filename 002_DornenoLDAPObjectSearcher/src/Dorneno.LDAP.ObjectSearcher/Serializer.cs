@@ -53,8 +53,9 @@ namespace Dorneno.LDAP.ObjectSearcher
                 byte[] seriazlizedBytes = SerializeToByteArray(serializationObject, overrides, defaultNamespace);
                 return Encoding.UTF8.GetString(seriazlizedBytes, 0, seriazlizedBytes.Length);
             }
-            catch
+            catch (Exception ex)
             {
+                System.Diagnostics.Trace.WriteLine(string.Format("Failed to serialize.{0}ErrorDetails{1}", Environment.NewLine, ex), "Error");
                 return null;
             }
         }
@@ -79,7 +80,7 @@ namespace Dorneno.LDAP.ObjectSearcher
         /// <returns>Object of the given type.</returns>
         public static T Deserialize<T>(string xml, string defaultNamespace = null) where T : class
         {
-            return (T)Deserialize(xml, typeof(T));
+            return (T)Deserialize(xml, typeof(T), defaultNamespace);
         }
 
         /// <summary>
@@ -94,11 +95,11 @@ namespace Dorneno.LDAP.ObjectSearcher
             object deserializedObject = null;
             try
             {
-                XmlSerializer serializer = Cache.GetCache<XmlSerializer>(type.ToString());
+                XmlSerializer serializer = Cache.GetCache<XmlSerializer>(type.ToString() + "|" + defaultNamespace);
                 if (serializer == null)
                 {
                     serializer = new XmlSerializer(type, defaultNamespace ?? string.Empty);
-                    Cache.SetCache<XmlSerializer>(type.ToString(), serializer);
+                    Cache.SetCache<XmlSerializer>(type.ToString() + "|" + defaultNamespace, serializer);
                 }
 
                 using (Stream stream = new MemoryStream(Encoding.UTF8.GetBytes(xml)))
@@ -181,11 +182,15 @@ namespace Dorneno.LDAP.ObjectSearcher
                 throw new ArgumentNullException("serializationStream");
             }
 
-            XmlSerializer serializer = Cache.GetCache<XmlSerializer>(serializationSubject.GetType().ToString());
+            // A serializer with overrides is not cached: the cache key holds only the type and the namespace
+            XmlSerializer serializer = overrides == null ? Cache.GetCache<XmlSerializer>(serializationSubject.GetType().ToString() + "|" + defaultNamespace) : null;
             if (serializer == null)
             {
                 serializer = new XmlSerializer(serializationSubject.GetType(), overrides, null, null, defaultNamespace);
-                Cache.SetCache<XmlSerializer>(serializationSubject.GetType().ToString(), serializer);
+                if (overrides == null)
+                {
+                    Cache.SetCache<XmlSerializer>(serializationSubject.GetType().ToString() + "|" + defaultNamespace, serializer);
+                }
             }
 
             serializer.Serialize(serializationStream, serializationSubject);

@@ -450,7 +450,7 @@ namespace Dorneno.Ldap.ImportUser
                             foreach (string prof in profiles)
                             {
                                 bool found = DornenoUserProfile.FindByName(appObject, prof, out key);
-                                if (!found || !newProfiles.Contains(key))
+                                if (!found || !("|" + newProfiles + "|").Contains("|" + key + "|"))
                                 {
                                     // Check max number of user profiles
                                     if (count < 7)
@@ -525,7 +525,7 @@ namespace Dorneno.Ldap.ImportUser
                     if (dornenoUser.OverwriteUserRights == 1 || isNewUser)
                     {
                         string userProfileKey = string.Empty;
-                        DornenoUserProfile.FindByName(appObject, dornenoUser.UserProfile, out userProfileKey);
+                        DornenoUserProfile.FindByName(appObject, dornenoUser.UserProfile.Split('|')[0], out userProfileKey);
                         itemUser.UpdateUserRightsFromUserProfiles(userProfileKey);
                     }
                 }
@@ -572,7 +572,8 @@ namespace Dorneno.Ldap.ImportUser
         /// <summary>
         /// Commits current user.
         /// </summary>
-        public void CommitCurrentUser()
+        /// <returns>True if ok; otherwise false.</returns>
+        public bool CommitCurrentUser()
         {
             try
             {
@@ -598,10 +599,15 @@ namespace Dorneno.Ldap.ImportUser
                 {
                     itemUser.InitActionBooks();
                 }
+
+                return true;
             }
-            catch
+            catch (Exception e)
             {
+                Trace.WriteLine(e);
             }
+
+            return false;
         }
 
         /// <summary>
@@ -616,7 +622,7 @@ namespace Dorneno.Ldap.ImportUser
             // Mark all users that do not exist anymore in device and should be deleted.
             if (deleteUnavailableUsers)
             {
-                query = "UPDATE ITEM SET ITEM_DELETED= NOW() WHERE IT_PARENT_KEY='USERMENU' AND ITEMTYPE_KEY='USRINFO'" +
+                query = "UPDATE ITEM SET ITEM_DELETED=" + appObject.DataConn.DateToSql(DateTime.Now, true) + " WHERE IT_PARENT_KEY='USERMENU' AND ITEMTYPE_KEY='USRINFO'" +
                     " AND ITEM_CREATED_BY=" + appObject.DataConn.SqlEncode(toDeleteId) + " AND ITEM_DELETED IS NULL";
                 appObject.DataConn.SqlExec(query, Index.PK_ITEM);
             }
@@ -798,8 +804,11 @@ namespace Dorneno.Ldap.ImportUser
                     }
                 }
             }
-            catch
+            catch (Exception e)
             {
+                // Not cached: the next call tries again
+                Trace.WriteLine(e);
+                return string.Empty;
             }
 
             saveTableName = tabname;

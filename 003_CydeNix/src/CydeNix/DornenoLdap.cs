@@ -35,6 +35,8 @@ namespace Dorneno.Ldap.ImportUser
         public DornenoLdap()
         {
             dornenoGroup = new List<DornenoGroup>();
+            dornenoUser = new List<DornenoUser>();
+            table = new ArrayList();
             ldapConfig = new LdapConfigurationManager();
             ldapObject = new List<LdapObject>();
         }
@@ -63,7 +65,10 @@ namespace Dorneno.Ldap.ImportUser
         public DornenoLdap(LdapConfigurationManager ldapConfig, List<LdapObject> ldapObject)
         {
             this.ldapConfig = ldapConfig;
+            this.dornenoGroup = new List<DornenoGroup>();
+            this.dornenoUser = new List<DornenoUser>();
             this.ldapObject = ldapObject;
+            this.table = new ArrayList();
         }
 
         /// <summary>
@@ -253,13 +258,15 @@ namespace Dorneno.Ldap.ImportUser
                 {
                     user.ReadEmailDirectory(obj, ldapEmailDir, export);
                 }
-
-                export.Close();
             }
             catch (Exception e)
             {
                 Trace.WriteLine("Error writing email entries", "Info");
                 Trace.WriteLine(e, "Error");
+            }
+            finally
+            {
+                export.Close();
             }
         }
     }

@@ -139,9 +139,10 @@ namespace Dorneno.ErrorHandling
                 //add full info
                 addFullExeptionInfo(exeptionInfo, exception);
             }
-            if (!silent)
+            if (!silent || writeToLog)
             {
-                showMessage(exeptionInfo.ToString(), MessageBoxIcon.Error, writeToLog, EventLogEntryType.Error);
+                // showMessage shows no box when silent; the full text, when asked for, is logged below
+                showMessage(exeptionInfo.ToString(), MessageBoxIcon.Error, writeToLog && !writeFullToLog, EventLogEntryType.Error);
             }
             if (writeFullToLog)
             {
@@ -169,9 +170,11 @@ namespace Dorneno.ErrorHandling
         {
             try
             {
-                EventLog log = new EventLog(eventlogname);
-                log.Source = eventSource;
-                log.WriteEntry(eventText, eventType);
+                using (EventLog log = new EventLog(eventlogname))
+                {
+                    log.Source = eventSource;
+                    log.WriteEntry(eventText, eventType);
+                }
             }
             catch(SystemException systemErr)
             {
@@ -191,7 +194,7 @@ namespace Dorneno.ErrorHandling
                 else
                 {
                     eventLogError = true;
-                    throw new Exception(Resources.EventErrorMessage , ex);
+                    throw new Exception(string.Format(Resources.EventErrorMessage, Environment.NewLine, eventlogname, ex.Message), ex);
                     
                 }
             }

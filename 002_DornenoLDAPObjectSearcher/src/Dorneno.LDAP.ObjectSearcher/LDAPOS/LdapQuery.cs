@@ -571,7 +571,11 @@ namespace Dorneno.Ldap.ObjectSearcher
                     System.Diagnostics.Trace.WriteLine("UserName: " + dirEntry.Username, "Info");
                 }
 
-                dirEntry.AuthenticationType = this.AuthenticationMethod;
+                if (this.AuthenticationMethod != 0)
+                {
+                    dirEntry.AuthenticationType = this.AuthenticationMethod;
+                }
+
                 this.LdapDirectoryEntry = dirEntry;
 
                 if (query.Length != 0)
@@ -602,7 +606,7 @@ namespace Dorneno.Ldap.ObjectSearcher
 
                 if (dirEntry != null)
                 {
-                    dirEntry = new DirectoryEntry(obj.LdapPath, this.UserName, this.EncryptedPassword, this.AuthenticationMethod);
+                    dirEntry = new DirectoryEntry(obj.LdapPath, this.UserName, this.EncryptedPassword, dirEntry.AuthenticationType);
                     if (obj.ObjectType == "User")
                     {
                         obj = this.AddUsers(dirEntry, groupName);
@@ -611,6 +615,8 @@ namespace Dorneno.Ldap.ObjectSearcher
                     {
                         obj = this.AddGroups(dirEntry);
                     }
+
+                    dirEntry.Dispose();
                 }
             }
             catch (Exception e)

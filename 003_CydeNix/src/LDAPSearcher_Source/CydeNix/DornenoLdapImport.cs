@@ -114,6 +114,7 @@ namespace Dorneno.Ldap.ImportUser
         /// </summary>
         private void GetLdapObject(LdapDirectory dir)
         {                             
+            this.ldapObject = new List<LdapObject>();
             this.ldapQuery.Server = dir.DirectoryEntry;
             this.ldapQuery.ObjectClass = ldapConfig.LdapComSettingsList.ObjectClass;            
             this.ldapQuery.ObjectContainer = ldapConfig.LdapComSettingsList.ObjectContainer;
@@ -338,14 +339,14 @@ namespace Dorneno.Ldap.ImportUser
             this.WriteLog("Starting email directory synchronization...");
 
             // Determine if remote doc root                        
-            if (DornenoFSO.IsRemote(importUser.Application.Config.DocRoot))
+            if (DornenoFSO.IsRemote(this.dornenoApp.Config.DocRoot))
             {
                 try
                 {
                     string curDir = ManageEmailPath();
 
                     // This function will create individual e-mail file.
-                    this.WriteEmailEntries(importUser.Application.Config.DocRoot);
+                    this.WriteEmailEntries(this.dornenoApp.Config.DocRoot);
 
                     // write to docroot
                     if (Directory.Exists(curDir))
@@ -353,7 +354,7 @@ namespace Dorneno.Ldap.ImportUser
                         String[] files = Directory.GetFiles(curDir);
                         if (files.Length > 0)
                         {
-                            string dstDir = DornenoGlobal.AssemblePath(importUser.Application.Config.DocRoot, "email");
+                            string dstDir = DornenoGlobal.AssemblePath(this.dornenoApp.Config.DocRoot, "email");
                             if (!DornenoFSO.DirectoryExists(dstDir))
                             {
                                 DornenoFSO.CreateDirectory(dstDir);
@@ -375,7 +376,7 @@ namespace Dorneno.Ldap.ImportUser
             }
             else // Local doc root
             {
-                this.WriteEmailEntries(importUser.Application.Config.DocRoot);
+                this.WriteEmailEntries(this.dornenoApp.Config.DocRoot);
             }
 
             this.WriteLog("Email directory synchronization finished");
@@ -550,7 +551,12 @@ namespace Dorneno.Ldap.ImportUser
                                     }
                                 }
 
-                                importUser.CommitCurrentUser();
+                                if (!importUser.CommitCurrentUser())
+                                {
+                                    this.WriteLog("Failed to synchronise user [{0}]", curDornenoUser.LoginName);
+                                    usersNotSynchronised++;
+                                }
+
                                 this.WriteLog("              ");
                                 curUserSynchronise++;
                             }
@@ -711,9 +717,11 @@ namespace Dorneno.Ldap.ImportUser
             try
             {
                 XmlSerializer ser = new XmlSerializer(this.ldapObject.GetType());
-                TextWriter writer = new StreamWriter(ldapSetting.TableInPutFile);
-                ser.Serialize(writer, this.ldapObject);
-                writer.Close();
+                using (TextWriter writer = new StreamWriter(ldapSetting.TableInPutFile))
+                {
+                    ser.Serialize(writer, this.ldapObject);
+                    writer.Close();
+                }
             }
             catch (Exception ex)
             {
@@ -885,7 +893,7 @@ namespace Dorneno.Ldap.ImportUser
             }
             if (string.Compare(ldapConfig.LdapComSettingsList.VerBose, "1") == 0)
             {
-                if (obj != null)
+                if (obj != null && obj.Length > 0)
                 {
                     str = string.Format(str, obj);
                 }

@@ -533,7 +533,7 @@ namespace Dorneno.Ldap.LdapConfiguration
                     profile.viewclient = hashtable["viewclient"] != null ? Convert.ToInt32(hashtable["viewclient"].ToString().Trim()) : 0;
                     profile.administrator = hashtable["administrator"] != null ? Convert.ToInt32(hashtable["administrator"].ToString().Trim()) : 0;
                     profile.dornenoDirect = hashtable["decosdirect"] != null ? Convert.ToInt32(hashtable["decosdirect"].ToString().Trim()) : 0;
-                    profile.addprofile = hashtable["addprofile"] != null ? Convert.ToInt32(hashtable["addprofile"].ToString().Trim()) : 0;
+                    profile.addprofile = hashtable["addprofile"] != null ? Convert.ToInt32(hashtable["addprofile"].ToString().Trim()) : -1;
                     profile.donotChangeProfile = hashtable["dontchangeprofile"] != null ? (string.Compare(hashtable["dontchangeprofile"].ToString().Trim(), "1") == 0 ? true : false) : false;
                     profile.templateuser = hashtable["templateuser"] != null ? hashtable["templateuser"].ToString().Trim() : string.Empty;
                     profile.includes = LdapGlobal.Create(node.SelectSingleNode("includes"), profile.includes);

@@ -2,8 +2,10 @@ namespace Dorneno.Ldap.ObjectSearcher
 {
     using System;
     using System.Collections.Generic;
+    using System.Linq;
     using System.Runtime.Serialization;
     using System.Xml;
+    using System.Xml.Linq;
     using System.Xml.Schema;
     using System.Xml.Serialization;
     using SysDS = System.DirectoryServices;
@@ -143,16 +145,38 @@ namespace Dorneno.Ldap.ObjectSearcher
         {
             try
             {
-                reader.Read();
+                // The serializer's element, then the LdapUser or LdapGroup element that those types write inside it
                 reader.ReadStartElement();
+                bool wrapped = !reader.IsStartElement("Path");
+                if (wrapped)
+                {
+                    reader.ReadStartElement();
+                }
+
                 this.LdapPath = reader.ReadElementString("Path");
                 this.ObjectType = reader.ReadElementString("ObjectType");
                 this.ObjectName = reader.ReadElementString("ObjectName");
                 this.GroupName = reader.ReadElementString("GroupName");
+                if (reader.IsStartElement("Properties"))
+                {
+                    // Values written as data elements come back as an array, the others as text
+                    foreach (XElement property in ((XElement)XNode.ReadFrom(reader)).Elements())
+                    {
+                        this.ObjProperties[property.Name.LocalName] = property.HasElements ? property.Elements("data").Select(data => (object)data.Value).ToArray() : (object)property.Value;
+                    }
+                }
+
+                if (wrapped)
+                {
+                    reader.ReadEndElement();
+                }
+
+                reader.ReadEndElement();
             }
             catch (Exception e)
             {
                 System.Diagnostics.Trace.WriteLine(e, "Error");
+                throw;
             }
         }
 
@@ -175,6 +199,7 @@ namespace Dorneno.Ldap.ObjectSearcher
             catch (Exception e)
             {
                 System.Diagnostics.Trace.WriteLine(e, "Error");
+                throw;
             }
         }
         #endregion
@@ -188,7 +213,7 @@ namespace Dorneno.Ldap.ObjectSearcher
         {
             try
             {
-                foreach (object obj in (object[])objects)
+                foreach (object obj in (System.Collections.IEnumerable)objects)
                 {
                     writer.WriteStartElement("data");
                     writer.WriteString(obj.ToString());

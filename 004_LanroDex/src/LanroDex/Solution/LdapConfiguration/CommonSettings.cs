@@ -104,7 +104,7 @@ namespace Dorneno.Ldap.LdapConfiguration
                 }
 
                 myCommonSettingsObject.prefixes = new ArrayList();
-                foreach (string prefix in prefixes.ToLower().Split("|".ToCharArray()))
+                foreach (string prefix in prefixes.ToLower().Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries))
                 {
                     if (prefix.Substring(prefix.Length - 1) == "'")
                     {

@@ -124,7 +124,7 @@ namespace Dorneno.Ldap.LdapConfiguration
             XmlDocument xmlDocument = new XmlDocument();
             try
             {
-                string filedata = new System.IO.StreamReader(LdapGlobal.GetConfigPath()).ReadToEnd();
+                string filedata = System.IO.File.ReadAllText(LdapGlobal.GetConfigPath());
                 xmlDocument.LoadXml(filedata);
             }
             catch (Exception ex)

@@ -105,6 +105,9 @@ namespace Security.Tests
             Assert.Contains("inetOrgPerson", (object[])back[0].ObjProperties["objectclass"]);
             Assert.Equal("staff", back[1].GroupName);
             Assert.Equal(new object[] { "cn=alice", "cn=bob" }, back[1].ObjProperties["member"]);
+
+            // An object cut short is not given back half filled.
+            Assert.Null(Serializer.Deserialize<LdapObject>("<LdapObject><Path>LDAP://127.0.0.1:3890</Path></LdapObject>"));
         }
     }
 }

@@ -95,11 +95,12 @@ namespace Dorneno.LDAP.ObjectSearcher
             object deserializedObject = null;
             try
             {
-                XmlSerializer serializer = Cache.GetCache<XmlSerializer>(type.ToString() + "|" + defaultNamespace);
+                string cacheKey = type.ToString() + "|" + defaultNamespace;
+                XmlSerializer serializer = Cache.GetCache<XmlSerializer>(cacheKey);
                 if (serializer == null)
                 {
                     serializer = new XmlSerializer(type, defaultNamespace ?? string.Empty);
-                    Cache.SetCache<XmlSerializer>(type.ToString() + "|" + defaultNamespace, serializer);
+                    Cache.SetCache<XmlSerializer>(cacheKey, serializer);
                 }
 
                 using (Stream stream = new MemoryStream(Encoding.UTF8.GetBytes(xml)))
@@ -183,13 +184,14 @@ namespace Dorneno.LDAP.ObjectSearcher
             }
 
             // A serializer with overrides is not cached: the cache key holds only the type and the namespace
-            XmlSerializer serializer = overrides == null ? Cache.GetCache<XmlSerializer>(serializationSubject.GetType().ToString() + "|" + defaultNamespace) : null;
+            string cacheKey = serializationSubject.GetType().ToString() + "|" + defaultNamespace;
+            XmlSerializer serializer = overrides == null ? Cache.GetCache<XmlSerializer>(cacheKey) : null;
             if (serializer == null)
             {
                 serializer = new XmlSerializer(serializationSubject.GetType(), overrides, null, null, defaultNamespace);
                 if (overrides == null)
                 {
-                    Cache.SetCache<XmlSerializer>(serializationSubject.GetType().ToString() + "|" + defaultNamespace, serializer);
+                    Cache.SetCache<XmlSerializer>(cacheKey, serializer);
                 }
             }
 

@@ -63,12 +63,8 @@ namespace Dorneno.Ldap.ImportUser
         /// <param name="ldapConfig">LDAP configuration info.</param>
         /// <param name="ldapObject">Known LDAP objects.</param>
         public DornenoLdap(LdapConfigurationManager ldapConfig, List<LdapObject> ldapObject)
+            : this(ldapConfig, ldapObject, new LdapDirectory())
         {
-            this.ldapConfig = ldapConfig;
-            this.dornenoGroup = new List<DornenoGroup>();
-            this.dornenoUser = new List<DornenoUser>();
-            this.ldapObject = ldapObject;
-            this.table = new ArrayList();
         }
 
         /// <summary>

@@ -139,11 +139,8 @@ namespace Dorneno.ErrorHandling
                 //add full info
                 addFullExeptionInfo(exeptionInfo, exception);
             }
-            if (!silent || writeToLog)
-            {
-                // showMessage shows no box when silent; the full text, when asked for, is logged below
-                showMessage(exeptionInfo.ToString(), MessageBoxIcon.Error, writeToLog && !writeFullToLog, EventLogEntryType.Error);
-            }
+            // showMessage shows no box when silent; the full text, when asked for, is logged below
+            showMessage(exeptionInfo.ToString(), MessageBoxIcon.Error, writeToLog && !writeFullToLog, EventLogEntryType.Error);
             if (writeFullToLog)
             {
                 if (!full)

@@ -13,7 +13,7 @@ namespace Security.Tests
         [Fact]
         public void StartRefusesTheLicenceAndWritesTheTraceLog()
         {
-            string folder = TestConfig.Source("003_CydeNix/src/bin/Debug/net48");
+            string folder = TestConfig.Source("Dorneno.Ldap.ImportUser/bin/Debug/net48");
             var config = new XmlDocument();
             config.Load(Path.Combine(folder, "CydeNix.exe.config"));
             string logPath = config.SelectSingleNode("//add[@key='TraceLogPath']/@value").Value;

@@ -13,7 +13,7 @@ namespace Security.Tests
     {
         public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
 
-        public static string Shipped => File.ReadAllText(Source("003_CydeNix/src/DornenoLDAPImport-config.xml"));
+        public static string Shipped => File.ReadAllText(Source("Dorneno.Ldap.ImportUser/DornenoLDAPImport-config.xml"));
 
         public static string Source(string relative)
         {

@@ -121,7 +121,7 @@ namespace Dorneno.Ldap.ImportUser
             this.ldapQuery.UserIdentifier = ldapConfig.LdapComSettingsList.UserIdentifier;
             this.ldapQuery.GroupIdentifier = ldapConfig.LdapComSettingsList.GroupIdentifier;
             this.ldapQuery.IsEmailSearch = false;
-            this.ldapQuery.DetaildLogging = ldapConfig.LdapComSettingsList.Dump;
+            this.ldapQuery.DetailedLogging = ldapConfig.LdapComSettingsList.Dump;
             this.ldapQuery.UseOIDDisplayName = ldapConfig.LdapComSettingsList.UseOIDDisplayName;
 
             if (ldapSetting.LdapSearch)

@@ -193,7 +193,7 @@ namespace Dorneno.Ldap.ObjectSearcher
                 writer.WriteElementString("ObjectName", this.ObjectName);
                 writer.WriteElementString("GroupName", this.GroupName);
                 writer.WriteStartElement("Properties");
-                this.Writexml(writer);
+                this.WriteProperties(writer);
                 writer.WriteEndElement();
             }
             catch (Exception e)
@@ -226,7 +226,7 @@ namespace Dorneno.Ldap.ObjectSearcher
             }
         }
 
-        private void Writexml(XmlWriter writer)
+        private void WriteProperties(XmlWriter writer)
         {
             foreach (KeyValuePair<string, object> pair in this.ObjProperties)
             {

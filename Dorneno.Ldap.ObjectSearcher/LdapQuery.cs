@@ -4,8 +4,6 @@ namespace Dorneno.Ldap.ObjectSearcher
     using System.Collections.Generic;
     using System.DirectoryServices;
     using System.Reflection;
-    using int32 = System.Int32;
-    using string_type = System.String;
 
     /// <summary>
     /// Responsible for querying the LDAP server
@@ -134,9 +132,9 @@ namespace Dorneno.Ldap.ObjectSearcher
         public bool IsEmailSearch { get; set; }
 
         /// <summary>
-        /// Gets or sets the DetaildLogging
+        /// Gets or sets the DetailedLogging
         /// </summary>
-        public string DetaildLogging { get; set; }
+        public string DetailedLogging { get; set; }
 
         /// <summary>
         /// Gets or sets the flag to tell whether to use 
@@ -225,7 +223,7 @@ namespace Dorneno.Ldap.ObjectSearcher
         /// <param name="query">ldap query object</param>
         /// <param name="filter">ldapfilter to be used for query</param>
         /// <returns>List of ldap objects</returns>
-        public List<LdapObject> Search(string_type query, string_type filter)
+        public List<LdapObject> Search(string query, string filter)
         {
             List<LdapObject> ldapObjects = new List<LdapObject>();
             using (DirectorySearcher dirSearch = this.GetDirectorySearcher(query, filter))
@@ -252,8 +250,6 @@ namespace Dorneno.Ldap.ObjectSearcher
         /// <param name="ldapObject">list filled with ldap objects.</param>
         public void CreateRelationBetweenObjects(ref List<LdapObject> ldapObject)
         {
-            LdapUser user = new LdapUser();
-            LdapGroup group = new LdapGroup();
             foreach (LdapObject ldapObj in ldapObject)
             {
                 if (string.Compare(ldapObj.ObjectType, "User", false) == 0)
@@ -267,7 +263,7 @@ namespace Dorneno.Ldap.ObjectSearcher
             }
         }
 
-        private List<LdapObject> GetItemsContaining(List<LdapObject> ldapObjects, string_type searchText)
+        private List<LdapObject> GetItemsContaining(List<LdapObject> ldapObjects, string searchText)
         {
             List<LdapObject> filteredObjects = ldapObjects.FindAll(nav =>
             {
@@ -367,12 +363,12 @@ namespace Dorneno.Ldap.ObjectSearcher
             System.Diagnostics.Trace.WriteLine("Group Name = " + group.ObjectName, "Info");
             System.Diagnostics.Trace.WriteLine("GroupProperties", "Critical");
 
-            foreach (string_type PropName in dirEntry.Properties.PropertyNames)
+            foreach (string PropName in dirEntry.Properties.PropertyNames)
             {
                 try
                 {
                     group.ObjProperties[PropName] = dirEntry.Properties[PropName].Value;
-                    if (string.Compare(this.DetaildLogging, "1") == 0)
+                    if (string.Compare(this.DetailedLogging, "1") == 0)
                     {
                         System.Diagnostics.Trace.WriteLine(
                             "Adding Properties= " + group.ObjProperties[PropName] + " Value= " + dirEntry.Properties[PropName].Value.ToString(),
@@ -446,7 +442,7 @@ namespace Dorneno.Ldap.ObjectSearcher
             {
                 System.Diagnostics.Trace.WriteLine("Property Loop started >>", "Critical");
                 System.Diagnostics.Trace.WriteLine("User Property Count " + dirEntry.Properties.Count.ToString(), "Critical");
-                foreach (string_type PropName in dirEntry.Properties.PropertyNames)
+                foreach (string PropName in dirEntry.Properties.PropertyNames)
                 {
                     try
                     {
@@ -456,7 +452,7 @@ namespace Dorneno.Ldap.ObjectSearcher
                             continue;
                         }
 
-                        if (string.Compare(this.DetaildLogging, "1") == 0)
+                        if (string.Compare(this.DetailedLogging, "1") == 0)
                         {
                             System.Diagnostics.Trace.WriteLine("Before Property=" + PropName, "Critical");
                         }
@@ -468,7 +464,7 @@ namespace Dorneno.Ldap.ObjectSearcher
                         {
                         user.ObjProperties[PropName] = dirEntry.Properties[PropName].Value;
                         }
-                        if (string.Compare(this.DetaildLogging, "1") == 0)
+                        if (string.Compare(this.DetailedLogging, "1") == 0)
                         {
                             System.Diagnostics.Trace.WriteLine(
                                 "Adding Properties=" + PropName + " Value=" + dirEntry.Properties[PropName].Value.ToString(),
@@ -487,7 +483,6 @@ namespace Dorneno.Ldap.ObjectSearcher
 
             try
             {
-                string_type tempObjectContainer = string.Empty;
                 if (dirEntry.Properties.Contains("memberOf"))
                 {
                     enumerator = dirEntry.Properties["memberOf"].GetEnumerator();
@@ -530,7 +525,7 @@ namespace Dorneno.Ldap.ObjectSearcher
                 string groupIdentifier = this.objectClass["Group"] == string.Empty ? "|GROUP|" : "|" + this.objectClass["Group"].ToUpper() + "|";
 
                 string properties = "|";
-                for (int32 i = 0; i < dirEntry.Properties["objectClass"].Count; i++)
+                for (int i = 0; i < dirEntry.Properties["objectClass"].Count; i++)
                 {
                     properties = properties + dirEntry.Properties["objectClass"][i].ToString() + "|";
                 }
@@ -554,7 +549,7 @@ namespace Dorneno.Ldap.ObjectSearcher
             return string.Empty;
         }
 
-        private DirectorySearcher GetDirectorySearcher(string_type query, string_type filter)
+        private DirectorySearcher GetDirectorySearcher(string query, string filter)
         {
             try
             {
@@ -598,7 +593,7 @@ namespace Dorneno.Ldap.ObjectSearcher
         /// Fills Object properties
         /// </summary>
         /// <param name="obj">LdapObject for its properties needs to be refreshed</param>
-        public void FillObjectProperties(ref LdapObject obj, string_type groupName)
+        public void FillObjectProperties(ref LdapObject obj, string groupName)
         {
             try
             {
@@ -630,7 +625,7 @@ namespace Dorneno.Ldap.ObjectSearcher
         /// </summary>
         /// <param name="dirEntry">DirectoryEntry of the user </param>
         /// <returns>COM interop based OID value for DirectoryEntry</returns>
-        private static string_type GetDisplayNameOID(DirectoryEntry dirEntry)
+        private static string GetDisplayNameOID(DirectoryEntry dirEntry)
         {
             try
             {
@@ -638,7 +633,6 @@ namespace Dorneno.Ldap.ObjectSearcher
                 // GetPropertyItem is available only via COM interop.
                 // Getting the object of IADs Properties Collection
                 Type pClassType = dirEntry.NativeObject.GetType();
-                IntPtr pPropertyList = IntPtr.Zero;
                 object ADpropCollection = pClassType.InvokeMember("GetPropertyItem", BindingFlags.InvokeMethod, null, dirEntry.NativeObject, new object[] { "displayname", 1 },
                                   System.Globalization.CultureInfo.InvariantCulture);
                 if (ADpropCollection != null)

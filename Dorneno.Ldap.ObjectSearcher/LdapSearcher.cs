@@ -1,7 +1,6 @@
 namespace Dorneno.Ldap.ObjectSearcher
 {
     using System.Collections.Generic;
-    using string_type = System.String;
 
     /// <summary>
     /// Responsible for searching the ldap object i.e., Users and groups for query object
@@ -9,9 +8,9 @@ namespace Dorneno.Ldap.ObjectSearcher
     public class LdapSearcher : Searcher
     {
         private LdapQuery queryObject;
-        private string_type queryRoot = string.Empty;
-        private string_type groupQueryRoot = string.Empty;
-        private string_type userQueryRoot = string.Empty;
+        private string queryRoot = string.Empty;
+        private string groupQueryRoot = string.Empty;
+        private string userQueryRoot = string.Empty;
         private string[] userFilters;
 
         private string[] groupFilters;
@@ -29,7 +28,7 @@ namespace Dorneno.Ldap.ObjectSearcher
         /// <summary>
         /// Gets or sets QueryRoot
         /// </summary>
-        public string_type QueryRoot
+        public string QueryRoot
         {
             get
             {
@@ -45,7 +44,7 @@ namespace Dorneno.Ldap.ObjectSearcher
         /// <summary>
         /// Gets or sets Group Query Root, Group base
         /// </summary>
-        public string_type GroupQueryRoot
+        public string GroupQueryRoot
         {
             get
             {
@@ -61,7 +60,7 @@ namespace Dorneno.Ldap.ObjectSearcher
         /// <summary>
         /// Gets or sets User Query Root, User Base
         /// </summary>
-        public string_type UserQueryRoot
+        public string UserQueryRoot
         {
             get
             {

@@ -46,27 +46,26 @@ namespace Dorneno.Ldap.ObjectSearcher
         {
             try
             { 
-                var strPropVal = propVal.ToString();
-                string setFromCNvaue = strPropVal.ToLower().Trim();
+                string groupName = propVal.ToString().ToLower().Trim();
 
-                Trace.WriteLine($"Group property to add {setFromCNvaue}", "Critical");
+                Trace.WriteLine($"Group property to add {groupName}", "Critical");
 
-                if (setFromCNvaue.StartsWith("cn="))
+                if (groupName.StartsWith("cn="))
                 {
-                    setFromCNvaue = setFromCNvaue.Substring(3);
-                    if (setFromCNvaue.IndexOf(",ou=") > 0)
-                        setFromCNvaue = setFromCNvaue.Substring(0, setFromCNvaue.IndexOf(",ou="));
+                    groupName = groupName.Substring(3);
+                    if (groupName.IndexOf(",ou=") > 0)
+                        groupName = groupName.Substring(0, groupName.IndexOf(",ou="));
 
-                    if (setFromCNvaue.IndexOf(",o=") > 0)
-                        setFromCNvaue = setFromCNvaue.Substring(0, setFromCNvaue.IndexOf(",o="));
+                    if (groupName.IndexOf(",o=") > 0)
+                        groupName = groupName.Substring(0, groupName.IndexOf(",o="));
 
-                    if (setFromCNvaue.IndexOf(",cn=") > 0)
-                        setFromCNvaue = setFromCNvaue.Substring(0, setFromCNvaue.IndexOf(",cn="));
+                    if (groupName.IndexOf(",cn=") > 0)
+                        groupName = groupName.Substring(0, groupName.IndexOf(",cn="));
 
-                    setFromCNvaue = setFromCNvaue.Replace("\\", string.Empty);
+                    groupName = groupName.Replace("\\", string.Empty);
 
-                    Trace.WriteLine($"Group being added '{setFromCNvaue} '", "Critical");
-                    return setFromCNvaue;
+                    Trace.WriteLine($"Group being added '{groupName} '", "Critical");
+                    return groupName;
                 }
             }
             catch { }
@@ -80,8 +79,8 @@ namespace Dorneno.Ldap.ObjectSearcher
             {
                 foreach (string s in this.memberOf)
                 {
-                    List<LdapObject> listnew = GetItemsByName(ldapObjects, s);
-                    foreach (LdapObject l in listnew)
+                    List<LdapObject> namedObjects = GetItemsByName(ldapObjects, s);
+                    foreach (LdapObject l in namedObjects)
                     {
                         if (l.ObjectType == "Group")
                             this.Groups.Add(l);

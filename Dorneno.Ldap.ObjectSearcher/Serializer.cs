@@ -50,8 +50,8 @@ namespace Dorneno.LDAP.ObjectSearcher
                     throw new ArgumentNullException("serializationObject");
                 }
 
-                byte[] seriazlizedBytes = SerializeToByteArray(serializationObject, overrides, defaultNamespace);
-                return Encoding.UTF8.GetString(seriazlizedBytes, 0, seriazlizedBytes.Length);
+                byte[] serializedBytes = SerializeToByteArray(serializationObject, overrides, defaultNamespace);
+                return Encoding.UTF8.GetString(serializedBytes, 0, serializedBytes.Length);
             }
             catch (Exception ex)
             {

@@ -162,8 +162,7 @@ namespace Dorneno.Ldap.ObjectSearcher
                 {
                     System.Xml.Xsl.XsltArgumentList argList = new System.Xml.Xsl.XsltArgumentList();
                     argList.AddExtensionObject("Ext-Query", new LdapXslExtension(queryObject));
-                    System.Xml.Xsl.XslCompiledTransform xslT = new System.Xml.Xsl.XslCompiledTransform();
-                    xslT = new System.Xml.Xsl.XslCompiledTransform(false);
+                    System.Xml.Xsl.XslCompiledTransform xslT = new System.Xml.Xsl.XslCompiledTransform(false);
 
                     System.Diagnostics.Trace.WriteLine("Loading xsl file for Transform", "Critical");
                     xslT.Load(this.xslPath);

@@ -891,7 +891,7 @@ namespace Dorneno.Ldap.ImportUser
                 Console.WriteLine(str);
                 return;
             }
-            if (string.Compare(ldapConfig.LdapComSettingsList.VerBose, "1") == 0)
+            if (string.Compare(ldapConfig.LdapComSettingsList.Verbose, "1") == 0)
             {
                 if (obj != null && obj.Length > 0)
                 {

@@ -157,7 +157,7 @@ namespace Dorneno.Ldap.ImportUser
         /// <param name="dir">The LDAP directory.</param>
         public void FillExtraProperties(LdapObject obj, LdapDirectory dir)
         {
-            NameValueCollection mappings = dir.FiledMappingList.TargetMappings;
+            NameValueCollection mappings = dir.FieldMappingList.TargetMappings;
             foreach (string field in mappings)
             {
                 string value = GetValue(obj, mappings[field]);

@@ -9,7 +9,7 @@ namespace Dorneno.Ldap.LdapConfiguration
 
     public class CommonSettings : System.Configuration.IConfigurationSectionHandler
     {
-        private string verBose; // verbose option determining verbosity level in log
+        private string verbose; // verbose option determining verbosity level in log
         private string dump; // path to the dump file
         private ArrayList prefixes; // list with prefixes that should be filtered from name
         private ArrayList forceProperty; // a list of properties that must always be present
@@ -49,7 +49,7 @@ namespace Dorneno.Ldap.LdapConfiguration
             this.UseOIDDisplayName = false;
         }
 
-        public string VerBose => this.verBose;
+        public string Verbose => this.verbose;
 
         public string Dump => this.dump;
 
@@ -95,7 +95,7 @@ namespace Dorneno.Ldap.LdapConfiguration
                 NameValueCollection myNodeHashTable = new NameValueCollection();
                 myNodeHashTable = LdapGlobal.Create(section, myNodeHashTable);
                 myCommonSettingsObject.dump = myNodeHashTable["DUMP"] != null ? myNodeHashTable["DUMP"].ToString().Trim() : string.Empty;
-                myCommonSettingsObject.verBose = myNodeHashTable["VERBOSE"] != null ? myNodeHashTable["VERBOSE"].ToString().Trim() : string.Empty;
+                myCommonSettingsObject.verbose = myNodeHashTable["VERBOSE"] != null ? myNodeHashTable["VERBOSE"].ToString().Trim() : string.Empty;
 
                 string prefixes = myNodeHashTable["PREFIXES"] != null ? myNodeHashTable["PREFIXES"].ToString().Trim() : string.Empty;
                 if (prefixes.Length == 0)

@@ -43,9 +43,9 @@ namespace Dorneno.Ldap.LdapConfiguration
         private string textFileLocation;
 
         /// <summary>
-        /// Holds the value of Seprator specified into config file.
+        /// Holds the value of Separator specified into config file.
         /// </summary>
-        private string seprator;
+        private string separator;
 
         /// <summary>
         /// Holds the value of TableOutPut specified into config file.
@@ -105,9 +105,9 @@ namespace Dorneno.Ldap.LdapConfiguration
             get { return textFileLocation; }
         }
 
-        public string Seprator
+        public string Separator
         {
-            get { return seprator; }
+            get { return separator; }
         }
 
         public bool TableOutPut
@@ -191,7 +191,7 @@ namespace Dorneno.Ldap.LdapConfiguration
                 }
 
                 appSettings.textFileLocation = hashtable["csvFileLocation"] != null ? hashtable["csvFileLocation"].ToString().Trim() : string.Empty;
-                appSettings.seprator = hashtable["seprator"] != null ? hashtable["seprator"].ToString().Trim() : string.Empty;
+                appSettings.separator = hashtable["seprator"] != null ? hashtable["seprator"].ToString().Trim() : string.Empty;
 
                 hashtable.Clear();
                 hashtable = LdapGlobal.Create(section.SelectSingleNode("outputType/xmlOutput"), hashtable);

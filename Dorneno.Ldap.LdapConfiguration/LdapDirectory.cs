@@ -15,7 +15,7 @@ namespace Dorneno.Ldap.LdapConfiguration
         private string[] directoryUsers; // Array of users in that directory
         private List<UserProfile> profileList; // List of User company/domain profiles
         private List<LdapTable> ldapTableList; // List of LDAP attribute list
-        private FieldMapping filedMappingList; // Attributes List
+        private FieldMapping fieldMappingList; // Attributes List
         private string xslFilePath; // xsl file to chnage the LDAP data
 
         public string DirectoryEntry => this.directoryEntry;
@@ -34,7 +34,7 @@ namespace Dorneno.Ldap.LdapConfiguration
 
         public List<LdapTable> LdapTableList => this.ldapTableList;
 
-        public FieldMapping FiledMappingList => this.filedMappingList;
+        public FieldMapping FieldMappingList => this.fieldMappingList;
 
         public string XslPath => this.xslFilePath;
 
@@ -45,13 +45,13 @@ namespace Dorneno.Ldap.LdapConfiguration
             {
                 LdapDirectory ldapDir;
                 Hashtable nodeHashTable = new Hashtable();
-                foreach (XmlNode node1 in section.SelectNodes("DIRECTORIES/DIRECTORY"))
+                foreach (XmlNode node in section.SelectNodes("DIRECTORIES/DIRECTORY"))
                 {
                     ldapDir = new LdapDirectory();
-                    nodeHashTable = LdapGlobal.Create(node1, nodeHashTable);
+                    nodeHashTable = LdapGlobal.Create(node, nodeHashTable);
                     ldapDir.directoryEntry = nodeHashTable["DirectoryEntry"] != null ? nodeHashTable["DirectoryEntry"].ToString() : string.Empty;
 
-                    string[] groups = LdapGlobal.Create(node1.SelectSingleNode("DirectoryGroups"), "DirectoryGroup");
+                    string[] groups = LdapGlobal.Create(node.SelectSingleNode("DirectoryGroups"), "DirectoryGroup");
                     ldapDir.directoryGroups = groups;
 
                     ldapDir.query = nodeHashTable["Query"] != null ? nodeHashTable["Query"].ToString() : string.Empty;
@@ -60,20 +60,20 @@ namespace Dorneno.Ldap.LdapConfiguration
 
                     ldapDir.xslFilePath = nodeHashTable["xslExtensionPath"] != null ? nodeHashTable["xslExtensionPath"].ToString() : string.Empty;
 
-                    string[] users = LdapGlobal.Create(node1.SelectSingleNode("DirectoryUsers"), "DirectoryUser");
+                    string[] users = LdapGlobal.Create(node.SelectSingleNode("DirectoryUsers"), "DirectoryUser");
                     ldapDir.directoryUsers = users;
 
                     // User profile
                     UserProfile profile = new UserProfile();
-                    ldapDir.profileList = (List<UserProfile>)profile.Create(parent, configContext, node1);
+                    ldapDir.profileList = (List<UserProfile>)profile.Create(parent, configContext, node);
 
                     // LdapTables
                     LdapTable ldapTable = new LdapTable();
-                    ldapDir.ldapTableList = (List<LdapTable>)ldapTable.Create(parent, configContext, node1);
+                    ldapDir.ldapTableList = (List<LdapTable>)ldapTable.Create(parent, configContext, node);
 
                     // LDAP Attribute list
                     FieldMapping targetfields = new FieldMapping();
-                    ldapDir.filedMappingList = (FieldMapping)targetfields.Create(parent, configContext, node1);
+                    ldapDir.fieldMappingList = (FieldMapping)targetfields.Create(parent, configContext, node);
 
                     ldapDirectories.Add(ldapDir);
                 }

@@ -34,12 +34,12 @@ namespace Dorneno.Ldap.LdapConfiguration
             {
                 LdapEmailDirectory ldapDir;
                 NameValueCollection nodeHashTable = new NameValueCollection();
-                foreach (XmlNode node1 in section.SelectNodes("EMAILDIRECTORIES/EMAILDIRECTORY"))
+                foreach (XmlNode node in section.SelectNodes("EMAILDIRECTORIES/EMAILDIRECTORY"))
                 {
                     ldapDir = new LdapEmailDirectory();
-                    nodeHashTable = LdapGlobal.Create(node1, nodeHashTable);
+                    nodeHashTable = LdapGlobal.Create(node, nodeHashTable);
                     ldapDir.directoryEntry = nodeHashTable["DirectoryEntry"] != null ? nodeHashTable["DirectoryEntry"].ToString().Trim() : string.Empty;
-                    string[] users = LdapGlobal.Create(node1.SelectSingleNode("DirectoryUsers"), "DirectoryUser");
+                    string[] users = LdapGlobal.Create(node.SelectSingleNode("DirectoryUsers"), "DirectoryUser");
 
                     ldapDir.directoryUsers = users;
                     ldapDir.query = nodeHashTable["Query"] != null ? nodeHashTable["Query"].ToString().Trim() : string.Empty;

@@ -90,8 +90,8 @@ namespace Dorneno.Ldap.LdapConfiguration
             {
                 if (section != null)
                 {
-                    XmlNodeList xNeck = section.SelectNodes(findNode);
-                    foreach (XmlNode node in xNeck)
+                    XmlNodeList nodes = section.SelectNodes(findNode);
+                    foreach (XmlNode node in nodes)
                     {
                         myConfigObject.Add(node.InnerText);
                         System.Diagnostics.Trace.WriteLine("Adding groups/users: " + node.InnerText, "Critical");

@@ -39,21 +39,21 @@ namespace Dorneno.Ldap.LdapConfiguration
 
         public object Create(object parent, object configContext, XmlNode section)
         {
-            IList<LdapTable> ldapTableist = new List<LdapTable>();
+            IList<LdapTable> ldapTableList = new List<LdapTable>();
             try
             {
                 LdapTable ldapTObject;
 
-                foreach (XmlNode node1 in section.SelectNodes("Tables/Table"))
+                foreach (XmlNode node in section.SelectNodes("Tables/Table"))
                 {
                     ldapTObject = new LdapTable();
                     Hashtable nodeHashTable = new Hashtable();
-                    nodeHashTable = LdapGlobal.Create(node1, nodeHashTable);
+                    nodeHashTable = LdapGlobal.Create(node, nodeHashTable);
 
                     try
                     {
                         ArrayList IncludeNodeList = new ArrayList();
-                        IncludeNodeList = LdapGlobal.Create(node1.SelectSingleNode("includes"), IncludeNodeList);
+                        IncludeNodeList = LdapGlobal.Create(node.SelectSingleNode("includes"), IncludeNodeList);
                         ldapTObject.include = IncludeNodeList;
                     }
                     catch
@@ -63,7 +63,7 @@ namespace Dorneno.Ldap.LdapConfiguration
                     try
                     {
                         ArrayList ExcludeNodeList = new ArrayList();
-                        ExcludeNodeList = LdapGlobal.Create(node1.SelectSingleNode("excludes"), ExcludeNodeList);
+                        ExcludeNodeList = LdapGlobal.Create(node.SelectSingleNode("excludes"), ExcludeNodeList);
                         ldapTObject.exclude = ExcludeNodeList;
                     }
                     catch
@@ -74,7 +74,7 @@ namespace Dorneno.Ldap.LdapConfiguration
                     ldapTObject.itemKey = nodeHashTable["itemkey"] != null ? nodeHashTable["itemkey"].ToString().Trim() : string.Empty;
                     ldapTObject.value = nodeHashTable["VALUE"] != null ? nodeHashTable["VALUE"].ToString().Trim() : string.Empty;
                     ldapTObject.description = nodeHashTable["DESCRIPTION"] != null ? nodeHashTable["DESCRIPTION"].ToString().Trim() : string.Empty;
-                    ldapTableist.Add(ldapTObject);
+                    ldapTableList.Add(ldapTObject);
                 }
             }
             catch (Exception ex)
@@ -82,7 +82,7 @@ namespace Dorneno.Ldap.LdapConfiguration
                 throw ex;
             }
 
-            return ldapTableist;
+            return ldapTableList;
         }
     }
 }

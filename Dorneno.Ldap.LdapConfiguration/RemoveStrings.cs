@@ -14,10 +14,10 @@ namespace Dorneno.Ldap.LdapConfiguration
 
         public object Create(object parent, object configContext, XmlNode section)
         {
-            RemoveStrings myRemoveCharObject = new RemoveStrings();
+            RemoveStrings myRemoveStringsObject = new RemoveStrings();
             try
             {
-                myRemoveCharObject.patterns = new NameValueCollection();
+                myRemoveStringsObject.patterns = new NameValueCollection();
                 XmlNodeList childNodelist = section.SelectNodes("RemoveStrings/child::*");
                 foreach (XmlNode childremoveString in childNodelist)
                 {
@@ -27,7 +27,7 @@ namespace Dorneno.Ldap.LdapConfiguration
                     {
                         if (!string.IsNullOrEmpty(char_string.ToString()))
                         {
-                            myRemoveCharObject.patterns.Add(childremoveString.Name, char_string.ToString());
+                            myRemoveStringsObject.patterns.Add(childremoveString.Name, char_string.ToString());
                         }
                     }
                 }
@@ -37,7 +37,7 @@ namespace Dorneno.Ldap.LdapConfiguration
                 throw ex;
             }
 
-            return myRemoveCharObject;
+            return myRemoveStringsObject;
         }
     }
 }

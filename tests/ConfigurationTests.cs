@@ -19,7 +19,7 @@ namespace Security.Tests
             Assert.True(settings.ImportToDorneno);
             Assert.True(settings.TextFileOutPut);
             Assert.False(settings.TableOutPut);
-            Assert.Equal(";", settings.Seprator);
+            Assert.Equal(";", settings.Separator);
             Assert.Equal("/var/lib/dorneno/ldap/users", settings.TextFileLocation);
             Assert.Equal("/var/lib/dorneno/ldap/xsltemp", settings.XslOutputPath);
 
@@ -49,16 +49,16 @@ namespace Security.Tests
             Assert.Equal("Departments", table.Name);
             Assert.Equal("departmentnumber", table.Value);
             Assert.Equal("ou", table.Description);
-            Assert.Equal("uid", dir.FiledMappingList.TargetMappings["LOGINNAME"]);
-            Assert.Equal("mail", dir.FiledMappingList.TargetMappings["EMAIL1"]);
-            Assert.Null(dir.FiledMappingList.TargetMappings["DirectoryEntry"]);
+            Assert.Equal("uid", dir.FieldMappingList.TargetMappings["LOGINNAME"]);
+            Assert.Equal("mail", dir.FieldMappingList.TargetMappings["EMAIL1"]);
+            Assert.Null(dir.FieldMappingList.TargetMappings["DirectoryEntry"]);
 
             Assert.Equal(".", config.RemoveCharList.RemoveChar["LOGINNAME"]);
             Assert.Equal("corp.", config.RemoveStringList.Patterns["EMAIL1"]);
             Assert.Equal("-", config.FindAndReplace.FindAndReplace["_"]);
 
             CommonSettings common = config.LdapComSettingsList;
-            Assert.Equal("1", common.VerBose);
+            Assert.Equal("1", common.Verbose);
             Assert.Equal(1, common.UserCreatedByLdap);
             Assert.Equal("inetOrgPerson", common.ObjectClass["User"]);
             Assert.Equal("groupOfNames", common.ObjectClass["Group"]);

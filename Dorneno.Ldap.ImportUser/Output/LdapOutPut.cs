@@ -73,50 +73,50 @@ namespace Dorneno.Ldap.ImportUser.Output
         /// </summary>
         /// <param name="fileName">File name to be used while creating the file.</param>
         /// <param name="ldapObjectList">list of users to be exproted.</param>
-        /// <param name="ldapDirList">mapping list.</param>
+        /// <param name="ldapDir">mapping list.</param>
         /// <param name="ldapSetting">configuration settings.</param>
-        public static void GenerateCSVFile(string fileName, List<LdapObject> ldapObjectList, LdapDirectory ldapDirList, LdapAppSettings ldapSetting)
+        public static void GenerateCSVFile(string fileName, List<LdapObject> ldapObjectList, LdapDirectory ldapDir, LdapAppSettings ldapSetting)
         {
             try
             {
                 StringBuilder outputAccountInfo = new StringBuilder();
-                string seprator = "\t";
+                string separator = "\t";
 
-                if (!string.IsNullOrEmpty(ldapSetting.Seprator))
+                if (!string.IsNullOrEmpty(ldapSetting.Separator))
                 {
-                    seprator = ldapSetting.Seprator;
-                    if (string.Compare(seprator, "\\t") == 0)
+                    separator = ldapSetting.Separator;
+                    if (string.Compare(separator, "\\t") == 0)
                     {
-                        seprator = "\t";
+                        separator = "\t";
                     }
                 }
 
-                if (ldapDirList.FiledMappingList.TargetMappings["LOGINNAME"] != null)
+                if (ldapDir.FieldMappingList.TargetMappings["LOGINNAME"] != null)
                 {
-                    string loginNameattribName = ldapDirList.FiledMappingList.TargetMappings.Get("LOGINNAME").ToString();
-                    string emaiAttribName = string.Empty;
-                    if (ldapDirList.FiledMappingList.TargetMappings["EMAIL"] != null)
+                    string loginNameAttribName = ldapDir.FieldMappingList.TargetMappings.Get("LOGINNAME").ToString();
+                    string emailAttribName = string.Empty;
+                    if (ldapDir.FieldMappingList.TargetMappings["EMAIL"] != null)
                     {
-                        emaiAttribName = ldapDirList.FiledMappingList.TargetMappings.Get("EMAIL").ToString();
+                        emailAttribName = ldapDir.FieldMappingList.TargetMappings.Get("EMAIL").ToString();
                     }
-                    else if (ldapDirList.FiledMappingList.TargetMappings["EMAIL1"] != null)
+                    else if (ldapDir.FieldMappingList.TargetMappings["EMAIL1"] != null)
                     {
-                        emaiAttribName = ldapDirList.FiledMappingList.TargetMappings.Get("EMAIL1").ToString();
+                        emailAttribName = ldapDir.FieldMappingList.TargetMappings.Get("EMAIL1").ToString();
                     }
-                    if (!string.IsNullOrEmpty(emaiAttribName))
+                    if (!string.IsNullOrEmpty(emailAttribName))
                     {
                         //Headers in csv.
-                        outputAccountInfo.AppendLine("DisplayName" + seprator + "EmailAddress");
+                        outputAccountInfo.AppendLine("DisplayName" + separator + "EmailAddress");
 
                         foreach (LdapObject ldapObject in ldapObjectList)
                         {
                             if (ldapObject.ObjectType == "User"
-                                && ldapObject.ObjProperties.ContainsKey(loginNameattribName)
-                                && !string.IsNullOrEmpty(loginNameattribName)
-                                && ldapObject.ObjProperties.ContainsKey(emaiAttribName)
-                                && !string.IsNullOrEmpty(emaiAttribName))
+                                && ldapObject.ObjProperties.ContainsKey(loginNameAttribName)
+                                && !string.IsNullOrEmpty(loginNameAttribName)
+                                && ldapObject.ObjProperties.ContainsKey(emailAttribName)
+                                && !string.IsNullOrEmpty(emailAttribName))
                             {
-                                outputAccountInfo.AppendFormat("{0}" + seprator + "{1}", ldapObject.ObjProperties[loginNameattribName].ToString(), ldapObject.ObjProperties[emaiAttribName].ToString() + "\r\n");
+                                outputAccountInfo.AppendFormat("{0}" + separator + "{1}", ldapObject.ObjProperties[loginNameAttribName].ToString(), ldapObject.ObjProperties[emailAttribName].ToString() + "\r\n");
                             }
                         }
                     }
@@ -141,11 +141,11 @@ namespace Dorneno.Ldap.ImportUser.Output
         /// <summary>
         /// This method is used to send the list of disabled users by mail to the admin.
         /// </summary>
-        /// <param name="disablledUser">dictionary of disabled user along with their email ids.</param>
+        /// <param name="disabledUser">dictionary of disabled user along with their email ids.</param>
         /// <param name="fromEmailId">from email address.</param>
         /// <param name="toEmailId">to email id.</param>
         /// <param name="serverName">server name to connect for smtp.</param>
-        public static void MailProfileToAdmin(NameValueCollection disablledUser, string fromEmailId, string toEmailId, string serverName)
+        public static void MailProfileToAdmin(NameValueCollection disabledUser, string fromEmailId, string toEmailId, string serverName)
         {
             try
             {
@@ -165,11 +165,11 @@ namespace Dorneno.Ldap.ImportUser.Output
                             <td align='left'style='width=50%'><font color='green'><b>EmailID</b></font></td>
                           </tr>";
                     string finalHtml = string.Empty;
-                    foreach (string key in disablledUser.Keys)
+                    foreach (string key in disabledUser.Keys)
                     {
-                        if (!string.IsNullOrEmpty(disablledUser[key].ToString()))
+                        if (!string.IsNullOrEmpty(disabledUser[key].ToString()))
                         {
-                            finalHtml = finalHtml + "<tr><td align='left' style='width=50%'>" + key + "</td><td align='left' style='width=50%'>" + disablledUser[key].ToString() + "</td></tr>";
+                            finalHtml = finalHtml + "<tr><td align='left' style='width=50%'>" + key + "</td><td align='left' style='width=50%'>" + disabledUser[key].ToString() + "</td></tr>";
                         }
                     }
 

@@ -590,12 +590,12 @@ namespace Dorneno.Ldap.ImportUser
                     itemUser.CopyPropertiesFromOtherUser(TemplateUser);
                 }
 
-                string key2 = "AB_ROOT_" + itemUser.UserName;
+                string actionBooksKey = "AB_ROOT_" + itemUser.UserName;
 
 
                 itemUser.Commit();
 
-                if (!Dorneno.DornenoItem.DornenoItem.GetIDornenoItemFromKey(key2, appObject).Exists)
+                if (!Dorneno.DornenoItem.DornenoItem.GetIDornenoItemFromKey(actionBooksKey, appObject).Exists)
                 {
                     itemUser.InitActionBooks();
                 }

@@ -202,11 +202,11 @@ namespace Dorneno.Ldap.ImportUser
                 return;
             }
 
-            foreach (LdapObject curUser in this.ldapObject)
+            foreach (LdapObject curObject in this.ldapObject)
             {
-                if (curUser.ObjectType == "Group")
+                if (curObject.ObjectType == "Group")
                 {
-                    LdapGroup curGroup = (LdapGroup)curUser;
+                    LdapGroup curGroup = (LdapGroup)curObject;
                     Trace.WriteLine("Group Name = " + curGroup.ObjectName, "Critical");
                     foreach (string memberGroup in curGroup.Member)
                     {
@@ -215,7 +215,7 @@ namespace Dorneno.Ldap.ImportUser
                 }
                 else
                 {
-                    LdapUser userObj = (LdapUser)curUser;
+                    LdapUser userObj = (LdapUser)curObject;
                     Trace.WriteLine("User Name = " + userObj.ObjectName, "Critical");
                     foreach (string memberGroup in userObj.MemberOfGroup)
                     {

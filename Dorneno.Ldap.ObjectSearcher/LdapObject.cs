@@ -230,7 +230,7 @@ namespace Dorneno.Ldap.ObjectSearcher
         {
             foreach (KeyValuePair<string, object> pair in this.ObjProperties)
             {
-                if (this.ObjProperties[pair.Key].GetType() == Type.GetType("System.Object[]") || this.ObjProperties[pair.Key].GetType() == typeof(SysDS::PropertyValueCollection))
+                if (this.ObjProperties[pair.Key].GetType() == typeof(object[]) || this.ObjProperties[pair.Key].GetType() == typeof(SysDS::PropertyValueCollection))
                 {
                     try
                     {

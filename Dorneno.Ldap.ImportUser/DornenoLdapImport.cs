@@ -893,15 +893,7 @@ namespace Dorneno.Ldap.ImportUser
             }
             if (string.Compare(ldapConfig.LdapComSettingsList.Verbose, "1") == 0)
             {
-                if (obj != null && obj.Length > 0)
-                {
-                    str = string.Format(str, obj);
-                }
-
-                str = DateTime.Now.ToString("HH:mm:ss") + "\t" + str;
-
-                Console.WriteLine(str);
-                Trace.WriteLine(str, TraceLevel.Info.ToString());
+                Logger.WriteLog(str, obj);
             }
         }
 

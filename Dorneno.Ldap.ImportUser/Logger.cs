@@ -15,7 +15,7 @@ namespace Dorneno.Ldap.ImportUser
         /// <param name="args">Format arguments.</param>
         public static void WriteLog(string format, params object[] args)
         {
-            string line = DateTime.Now.ToString("HH:mm:ss") + "\t" + (args.Length > 0 ? string.Format(format, args) : format);
+            string line = DateTime.Now.ToString("HH:mm:ss") + "\t" + (args != null && args.Length > 0 ? string.Format(format, args) : format);
             Console.WriteLine(line);
             Trace.WriteLine(line, TraceLevel.Info.ToString());
         }

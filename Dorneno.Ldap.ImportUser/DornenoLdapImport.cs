@@ -720,7 +720,6 @@ namespace Dorneno.Ldap.ImportUser
                 using (TextWriter writer = new StreamWriter(ldapSetting.TableInPutFile))
                 {
                     ser.Serialize(writer, this.ldapObject);
-                    writer.Close();
                 }
             }
             catch (Exception ex)
